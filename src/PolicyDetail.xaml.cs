@@ -18,6 +18,7 @@ namespace DorriTor
         public PolicyDetail(Policy a_policy, Domain a_domain, Server a_server)
         {
             InitializeComponent(); 
+            UpdateLanguage();
             Policy = a_policy;
             Domain = a_domain;
             Server = a_server;

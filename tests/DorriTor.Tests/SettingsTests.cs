@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+namespace DorriTor.Tests
+{
+    public class SettingsTests
+    {
+        [Fact]
+        public void LicenseKeyParseRefusesKeysNotMadeForTheDomain()
+        {
+            // Well formed, but its HMAC was not made with this domain.
+            Assert.False(new LicenseKey("ABCDE-FGHIJ-KLMNO-PQRST-UVWXY", "example.com").Valid);
+            // Characters outside the alphabet, a wrong length, no key at all.
+            Assert.False(new LicenseKey("ABCDE-FGH1J-KLM0O-PQRST-UVW8Y", "example.com").Valid);
+            Assert.False(new LicenseKey("ABCDE-FGHIJ-KLMNO-PQRST", "example.com").Valid);
+            Assert.False(new LicenseKey("", "example.com").Valid);
+        }
+
+        [Fact]
+        public void ConfigWritesValuesToItsFileAndReadsThemBack()
+        {
+            using (TempFolder l_folder = new TempFolder())
+            {
+                string l_file = l_folder.File("selterenserver.conf");
+                Config l_config = new Config(l_file, "server", null);
+                l_config.SetValue("selteren.Language", "de", true);
+                l_config.SetValue("selteren.log_level", 2, true);
+                l_config.SetValues("selteren.license_key", new List<string> { "a.com KEY-1", "b.com KEY-2" }, true);
+
+                string l_text = File.ReadAllText(l_file);
+                Assert.Contains("# Language.", l_text);
+                Assert.False(File.Exists(l_file + ".temporary"));
+
+                Config l_read = new Config(l_file, "server", null);
+                Assert.Equal("de", l_read.Value("selteren.language", ""));
+                Assert.Equal(2, l_read.Value("selteren.log_level", 0));
+                Assert.Equal(new List<string> { "a.com KEY-1", "b.com KEY-2" }, l_read.Values("selteren.license_key", ""));
+                Assert.Equal("none", l_read.Value("selteren.database", "none"));
+            }
+        }
+
+        [Fact]
+        public void CertificateCreatedIsValidAndJudgedByItsNames()
+        {
+            using (TempFolder l_folder = new TempFolder())
+            {
+                DebugLog l_log = new DebugLog(l_folder.Path);
+                string l_file = l_folder.File("tls.pem");
+                Certificate l_certificate = new Certificate();
+
+                Assert.True(l_certificate.Create(l_log, new List<string> { "example.com", "*.example.com", "EXAMPLE.com" }, l_file));
+                Assert.True(Certificate.Validate(l_file, l_log));
+                Assert.Equal("example.com, *.example.com (Self-Signed)", l_certificate.Description);
+                Assert.True(l_certificate.IsWildcardForDomain("Example.com"));
+                Assert.False(l_certificate.IsWildcardForDomain("other.com"));
+
+                // Not a .pem path, and a .pem file that holds no certificate.
+                Assert.False(Certificate.Validate(l_folder.File("tls.crt"), l_log));
+                File.WriteAllText(l_folder.File("empty.pem"), "nothing here");
+                Assert.False(Certificate.Validate(l_folder.File("empty.pem"), l_log));
+                l_certificate.File = l_folder.File("empty.pem");
+                l_certificate.DescriptionUpdate(l_log);
+                Assert.Equal("Invalid Certificate", l_certificate.Description);
+            }
+        }
+
+        [Fact]
+        public void DirectoryCredentialsComeBackOnlyUnchanged()
+        {
+            using (TempFolder l_folder = new TempFolder())
+            {
+                byte[] l_aesKey = new byte[32];
+                byte[] l_hmacKey = new byte[32];
+                new Random(7).NextBytes(l_aesKey);
+                new Random(8).NextBytes(l_hmacKey);
+                string l_file = l_folder.File("ldap.conf");
+                Config l_config = new Config(l_file, "ldap", null);
+
+                ActiveDirectory l_directory = new ActiveDirectory(l_config, null, "Example.com", l_aesKey, l_hmacKey);
+                l_directory.Username = "admin@example.com";
+                l_directory.Password = "";
+                l_directory.Server = "dc1.example.com";
+                l_directory.ServerPort = 636;
+                l_directory.UsersDN = "OU=Staff,DC=example,DC=com";
+                l_directory.GroupsDN = "OU=Groups,DC=example,DC=com";
+                l_directory.Write();
+                Assert.DoesNotContain("admin@example.com", File.ReadAllText(l_file));
+
+                ActiveDirectory l_read = new ActiveDirectory(new Config(l_file, "ldap", null), null, "example.com", l_aesKey, l_hmacKey);
+                Assert.Equal("admin@example.com", l_read.Username);
+                Assert.Equal("", l_read.Password);
+                Assert.Equal("dc1.example.com", l_read.Server);
+                Assert.Equal(636, l_read.ServerPort);
+                Assert.Equal("OU=Groups,DC=example,DC=com", l_read.GroupsDN);
+
+                // One byte of the username's ciphertext changed: its HMAC no longer fits.
+                Config l_changed = new Config(l_file, "ldap", null);
+                string[] l_fields = l_changed.Value("selteren.ldap.domain", "").Split(' ');
+                byte[] l_cipher = Convert.FromBase64String(l_fields[1]);
+                l_cipher[20] ^= 1;
+                l_fields[1] = Convert.ToBase64String(l_cipher);
+                l_changed.SetValue("selteren.ldap.domain", string.Join(" ", l_fields), false);
+                Assert.Equal("", new ActiveDirectory(l_changed, null, "example.com", l_aesKey, l_hmacKey).Username);
+                // Another key pair reads nothing either.
+                Assert.Equal("", new ActiveDirectory(new Config(l_file, "ldap", null), null, "example.com", l_hmacKey, l_aesKey).Username);
+            }
+        }
+
+        [Fact]
+        public void DebugLogMasksPasswordsAndKeepsToItsLevel()
+        {
+            using (TempFolder l_folder = new TempFolder())
+            {
+                DebugLog l_log = new DebugLog(l_folder.Path);
+                l_log.Add(DebugLog.Normal, "PUT /users/?im=a@b.com&newpassword=Secret1&x=1");
+                l_log.Add(DebugLog.Normal, "POST password=Tail");
+                l_log.LogLevel = 2;
+                l_log.Add(DebugLog.Normal, "dropped at warning level");
+                l_log.Add(DebugLog.Warning, "kept warning");
+                l_log.LogLevel = 1;
+                l_log.Add(DebugLog.Warning, "dropped at error level");
+                l_log.Add(DebugLog.Error, "kept error");
+
+                // The program joins its folder and file name with a backslash.
+                string l_text = File.ReadAllText(l_folder.Path + "\\dorritor.debug.log");
+                Assert.Contains("newpassword=*******&x=1", l_text);
+                Assert.Contains("password=****", l_text);
+                Assert.DoesNotContain("Secret1", l_text);
+                Assert.DoesNotContain("Tail", l_text);
+                Assert.DoesNotContain("dropped", l_text);
+                Assert.Contains("WARNING : ", l_text);
+                Assert.Contains("kept error", l_text);
+                Assert.Contains("Selteren Server log file", l_text);
+            }
+        }
+    }
+}

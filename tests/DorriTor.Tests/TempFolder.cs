@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+
+namespace DorriTor.Tests
+{
+    /// <summary>
+    /// A new folder under the system's temporary folder, removed when disposed.
+    /// </summary>
+    public sealed class TempFolder : IDisposable
+    {
+        public TempFolder()
+        {
+            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dorritor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path);
+        }
+
+        public string Path { get; }
+
+        public string File(string a_name)
+        {
+            return System.IO.Path.Combine(Path, a_name);
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(Path, true);
+                // DebugLog joins its folder and file name with a backslash, which on Linux
+                // names a file beside the folder.
+                System.IO.File.Delete(Path + "\\dorritor.debug.log");
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
