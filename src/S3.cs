@@ -134,9 +134,9 @@ namespace DorriTor
                     headers += "\n" +
                                "Content-Type: text/plain" + "\n" +
                                "Content-Length: " + contents.Length + "\n" +
+                               "Connection: Close\n" +
                                "\n" +
-                               contents + "\n" +
-                               "Connection: Close\n\n";
+                               contents;
                 }
                 else
                     headers += "\n" +
