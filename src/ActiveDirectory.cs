@@ -405,11 +405,11 @@ namespace DorriTor
                                 // DirectoryEntry binds as the current Windows identity.
                                 if (Username.Length > 0 && Password.Length > 0)
                                 {
-                                    nextEntry = new DirectoryEntry("LDAP://" + Server + "/" + n, Username, Password);
+                                    nextEntry = new DirectoryEntry("LDAP://" + Server + ":" + ServerPort + "/" + n, Username, Password);
                                 }
                                 else
                                 {
-                                    nextEntry = new DirectoryEntry("LDAP://" + Server + "/" + n);
+                                    nextEntry = new DirectoryEntry("LDAP://" + Server + ":" + ServerPort + "/" + n);
                                 }
                                 string dn = entry.Properties.Contains("distinguishedName") ? (string)entry.Properties["distinguishedName"][0] : null;
                                 DebugLog.Add(DebugLog.Normal, "Searching DN: " + n + " which is a member of " + (dn == null ? "unknown" : dn) + ".");
@@ -670,6 +670,7 @@ namespace DorriTor
             // The flags are cleared first so they describe only this load.
             Loading = true;
             Loaded = false;
+            Error = null;
             ContainsPotentialEmailUsernames = false;
             ContainsEmailUsernamesThatDuplicate = false;
             
@@ -686,11 +687,11 @@ namespace DorriTor
                 DirectoryEntry root;
                 if (Username.Length > 0 && Password.Length > 0)
                 {
-                    root = new DirectoryEntry("LDAP://" + Server + "/" + username, Username, Password);
+                    root = new DirectoryEntry("LDAP://" + Server + ":" + ServerPort + "/" + username, Username, Password);
                 }
                 else
                 {
-                    root = new DirectoryEntry("LDAP://" + Server + "/" + username);
+                    root = new DirectoryEntry("LDAP://" + Server + ":" + ServerPort + "/" + username);
                 }
 
                 // If user and groups DN are the same, do it once.
@@ -703,11 +704,11 @@ namespace DorriTor
                     DirectoryEntry rootGroupEntry;
                     if (Username.Length > 0 && Password.Length > 0)
                     {
-                        rootGroupEntry = new DirectoryEntry("LDAP://" + Server + "/" + GroupsDN, Username, Password);
+                        rootGroupEntry = new DirectoryEntry("LDAP://" + Server + ":" + ServerPort + "/" + GroupsDN, Username, Password);
                     }
                     else
                     {
-                        rootGroupEntry = new DirectoryEntry("LDAP://" + Server + "/" + GroupsDN);
+                        rootGroupEntry = new DirectoryEntry("LDAP://" + Server + ":" + ServerPort + "/" + GroupsDN);
                     }
                     GenerateGroupList(a_worker, rootGroupEntry, groupCacheList);
                 }
@@ -776,7 +777,8 @@ namespace DorriTor
         /// </summary>
         public string EscapeBaseDN(string a_baseDN)
         {
-            string last = a_baseDN.Trim();
+            a_baseDN = a_baseDN.Trim();
+            string last;
             do
             {
                 last = a_baseDN;

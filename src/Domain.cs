@@ -514,7 +514,7 @@ namespace DorriTor
 		{
 			a_group.New = false;
 			string		l_url = "https://127.0.0.1/groups/";
-			string		l_postData = "domain=" + System.Uri.EscapeDataString(DomainName) + "&name=" + System.Uri.EscapeDataString(a_group.Name) + "&displayname=" + System.Uri.EscapeDataString(a_group.DisplayName) + "&policy=" + a_group.Policy;
+			string		l_postData = "domain=" + System.Uri.EscapeDataString(DomainName) + "&name=" + System.Uri.EscapeDataString(a_group.Name) + "&displayname=" + System.Uri.EscapeDataString(a_group.DisplayName) + "&policy=" + a_group.Policy + (a_group.Parent != 0 ? "&parent=" + a_group.Parent : "");
 
 			using (WebClient l_client = new WebClient())
 			{

@@ -781,7 +781,11 @@ namespace DorriTor
                                 l_group.Parent          = l_parent;
                                 l_group.DomainName      = a_domain.DomainName;
                                 l_group.WriteChanges    = true;
-                                a_domain.Groups.Add(l_group);
+                                // A group the domain already holds ("Update Group") is not added again.
+                                if (a_domain.Groups.IndexOf(l_importEvent.Group) == -1)
+                                {
+                                    a_domain.Groups.Add(l_group);
+                                }
 
                                 // Just in case
                                 l_importEvent.Group.ID  = l_id;

@@ -989,6 +989,22 @@ namespace DorriTor
             }
         }
 
+        public string FirstNameSort
+        {
+            get
+            {
+                return FirstName;
+            }
+        }
+
+        public string LastNameSort
+        {
+            get
+            {
+                return LastName;
+            }
+        }
+
         public DateTime CreatedAtSort
         {
             get

@@ -544,7 +544,8 @@ namespace DorriTor
                     New = true,
                     ID = -1,
                     Parent = mParent,
-                    Policy = mPolicy
+                    Policy = mPolicy,
+                    DomainName = this.Domain.DomainName
                 };
 
                 GroupDetail mGroupDetail = new GroupDetail(mGroup, this.Domain);
