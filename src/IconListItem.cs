@@ -27,6 +27,7 @@ namespace DorriTor
         public bool IsUsers { get; set; }
         public bool IsHistory { get; set; }
         public bool IsPolicies { get; set; }
+        public bool IsLogs { get; set; }
         public bool IsUserDirectory { get; set; }
         public bool IsDNS { get; set; }
         public bool IsTLS { get; set; }

@@ -31,14 +31,14 @@ namespace DorriTor
 		public                          MainWindow()
         {
 			// "/elevate" relaunches this executable through the "runas" verb, with no arguments,
-			// and closes this instance.
+			// and ends this instance before its window is shown.
 			string[] l_args = Environment.GetCommandLineArgs();
 			if (l_args.Length > 1 && l_args[1].Equals("/elevate")) {
 				string l_path = System.Reflection.Assembly.GetEntryAssembly().Location;
 				ProcessStartInfo l_psi = new ProcessStartInfo(l_path, "");
 				l_psi.Verb = "runas";
 				Process.Start(l_psi);
-				Close();
+				Environment.Exit(0);
 				return;
 			}
 
@@ -392,6 +392,7 @@ namespace DorriTor
 			x_pageList.Items.Add(new IconListItem { Image = "/Images/icon_users.png", SelectedImage = "/Images/icon_users_white.png", MouseoverImage = "/Images/icon_users_blue.png", Text = Properties.Resources.Users, IsUsers = true, ShowTextWhenSelected = false, IsExpandable = true });
 			x_pageList.Items.Add(new IconListItem { Image = "/Images/icon_history.png", SelectedImage = "/Images/icon_history_white.png", MouseoverImage = "/Images/icon_history_blue.png", Text = "Chat History", IsHistory = true, ShowTextWhenSelected = false, IsExpandable = true });
 			x_pageList.Items.Add(new IconListItem { Image = "/Images/icon_policy.png", SelectedImage = "/Images/icon_policy_white.png", MouseoverImage = "/Images/icon_policy_blue.png", Text = Properties.Resources.Policies, IsPolicies = true });
+			x_pageList.Items.Add(new IconListItem { Image = "/Images/icon_file.png", SelectedImage = "/Images/icon_file_white.png", MouseoverImage = "/Images/icon_file_blue.png", Text = Properties.Resources.Logs, IsLogs = true });
 			x_pageList.SelectedIndex = 0;
 			x_language.SelectionChanged += x_language_SelectionChanged;
 			foreach (ComboBoxItem l_item in x_language.Items){
@@ -409,6 +410,25 @@ namespace DorriTor
 			};
 			UpdateHistoryUserList();
 			PolicyListUpdate(true);
+			// As for the policy list, each log row gets its menu once its container is generated.
+			x_logList.ItemContainerGenerator.StatusChanged += (object a_sender, EventArgs a_event) => {
+				if (x_logList.ItemContainerGenerator.Status == System.Windows.Controls.Primitives.GeneratorStatus.ContainersGenerated) {
+					foreach (Log l_item in x_logList.Items) {
+						ListViewItem l_container = x_logList.ItemContainerGenerator.ContainerFromItem(l_item) as ListViewItem;
+						if (l_container != null){
+							l_container.ContextMenu = new ContextMenu();
+							foreach (String l_action in new String[] { "View", "View in Explorer" }) {
+								MenuItem l_menuItem = new MenuItem();
+								l_menuItem.Header = l_action;
+								l_menuItem.Tag = l_action;
+								l_menuItem.DataContext = l_item;
+								l_menuItem.Click += MenuItem_Click;
+								l_container.ContextMenu.Items.Add(l_menuItem);
+							}
+						}
+					}
+				}
+			};
 			DomainUpdate();
 			ServerUpdate();
 			LocalStorageUpdate();
@@ -733,6 +753,7 @@ namespace DorriTor
 			else
             {
 				x_domainUsers.Text = m_server.CurrentDomain.ActiveUsers + " Active, " + m_server.CurrentDomain.TotalUsers + " Total" + l_src;
+				x_domainUsers.ClearValue(TextBlock.ForegroundProperty);
 			}
 		}
 
@@ -756,7 +777,7 @@ namespace DorriTor
 
 		private void x_companyNameEdit_KeyUp(object sender, System.Windows.Input.KeyEventArgs e){
 			if (e.Key == Key.Escape){
-				x_companyNameEdit.Text = x_companyName.Text;
+				x_companyNameEdit.Text = m_server.CurrentDomain.CompanyName;
 				x_dashboardScrollviewer.Focus();
 			}
 			else if (e.Key == Key.Return){
@@ -949,7 +970,7 @@ namespace DorriTor
 			x_mediaS3AccessKey.Inlines.Clear();
 			Hyperlink l_hyperlink = new Hyperlink();
 			if (m_server.S3AccessKey != null && m_server.S3AccessKey.Length > 0){
-				x_mediaS3AccessKey.Inlines.Add(m_server.S3AccessKey);
+				l_hyperlink.Inlines.Add(m_server.S3AccessKey);
 			}
 			else{
 				l_hyperlink.Inlines.Add("Not Set");
@@ -963,10 +984,10 @@ namespace DorriTor
 				if (m_server.S3Secret.Length > 4){
 					// A secret longer than 4 characters shows its first and last 2 characters
 					// around a mask. A shorter one is fully masked.
-					x_mediaS3SecretKey.Inlines.Add(m_server.S3Secret.Substring(0,2) + "●●●●●●●●●●" + m_server.S3Secret.Substring(m_server.S3Secret.Length-2));
+					l_hyperlink.Inlines.Add(m_server.S3Secret.Substring(0,2) + "●●●●●●●●●●" + m_server.S3Secret.Substring(m_server.S3Secret.Length-2));
 				}
 				else{
-					x_mediaS3SecretKey.Inlines.Add("●●●●●●●●●●");
+					l_hyperlink.Inlines.Add("●●●●●●●●●●");
 				}
 				x_mediaS3SecretKey.Inlines.Add(l_hyperlink);
 			}
@@ -975,6 +996,21 @@ namespace DorriTor
 				x_mediaS3SecretKey.Inlines.Add(l_hyperlink);
 			}
 			l_hyperlink.Click += x_mediaS3SecretKey_Click;
+
+			// The outcome of the check run from the section's Tasks menu.
+			x_mediaS3Status.Visibility = Visibility.Collapsed;
+			x_mediaS3Error.Visibility = Visibility.Collapsed;
+			if (m_server.S3Validating){
+				x_mediaS3Status.Text = "Validating...";
+				x_mediaS3Status.Visibility = Visibility.Visible;
+			}
+			else if (m_server.S3ValidateSuccess){
+				x_mediaS3Status.Text = "Validated.";
+				x_mediaS3Status.Visibility = Visibility.Visible;
+			}
+			else if (m_server.S3ValidateError){
+				x_mediaS3Error.Visibility = Visibility.Visible;
+			}
 		}
 
 		private void x_mediaS3Validate_Click(object sender, RoutedEventArgs e){
@@ -1234,6 +1270,7 @@ namespace DorriTor
 
 		private void					UpdateLanguage(){
 			x_languageLabel.Text = Properties.Resources.Language;
+			m_server.ServiceNeedsRestarting = true;
 			ServiceUpdateState();
 		}
 
@@ -2143,7 +2180,7 @@ namespace DorriTor
 			if (l_column == null || l_column.Role == GridViewColumnHeaderRole.Padding) {
 				return;
 			}
-			ListViewSortColumn(x_policyList, l_column);
+			ListViewSortColumn((ListView)sender, l_column);
 		}
 
 		private void x_policyList_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -2151,11 +2188,11 @@ namespace DorriTor
 			// The usable width is the list width minus 6 px, and minus another 17 px when the
 			// vertical scroll bar shows. It is split evenly across the three columns.
 			int l_remainingSpace = (int)e.NewSize.Width - 6;
-			ScrollViewer listScrollViewer = Utilities.GetVisualChild<ScrollViewer>(x_policyList);
+			ScrollViewer listScrollViewer = Utilities.GetVisualChild<ScrollViewer>((ListView)sender);
 			l_remainingSpace = (listScrollViewer != null && listScrollViewer.ComputedVerticalScrollBarVisibility == Visibility.Visible) ? l_remainingSpace - 17 : l_remainingSpace; // 17 px is vertical scroll bar width
 			int l_columnWidthTotal = 0;
 			int l_columnWidth = (int)(l_remainingSpace / 3.0);
-			GridView gView = (GridView)x_policyList.View;
+			GridView gView = (GridView)((ListView)sender).View;
 			foreach (var column in gView.Columns){
 				// The last column takes whatever is left, so integer rounding never leaves a gap.
 				// Example: 301 px usable gives 100, 100 and 101.
@@ -2182,6 +2219,17 @@ namespace DorriTor
 					break;
 				}
 				l_item = VisualTreeHelper.GetParent(l_item);
+			}
+		}
+
+		/// <summary>
+		/// The log rows are read again from the log folder each time the Logs page is shown (and,
+		/// needlessly but harmlessly, when it is hidden).
+		/// </summary>
+		private void					x_logs_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e){
+			x_logList.Items.Clear();
+			foreach (FileInfo l_file in new DirectoryInfo(m_server.LogDirectory).GetFiles()){
+				x_logList.Items.Add(new Log { Name = l_file.Name, Path = l_file.FullName, Size = Utilities.FileSizePrint(l_file.Length), SizeSort = l_file.Length, DateModified = l_file.LastWriteTime.ToString(), DateModifiedSort = l_file.LastWriteTime });
 			}
 		}
 
@@ -2237,7 +2285,7 @@ namespace DorriTor
 			x_wizardTLS.Text = "Generating certificate...";
 
 			String l_certPath = m_server.ConfigurationDirectory + "tls\\tls.pem";
-			String l_certSubject = "*." + x_wizardDomainName.Text;
+			String l_certSubject = "*." + x_wizardDomainName.Text.Trim();
 			var l_bw = new BackgroundWorker();
 			l_bw.DoWork += (object s, DoWorkEventArgs args) =>{
 				List<String> l_domains = new List<String>();
