@@ -280,7 +280,7 @@ namespace DorriTor
                     bool printedHeader = false;
                     byte[] data = null;
 
-                    DateTime lastDateTime = DateTime.Now;
+                    DateTime lastDateTime = new DateTime(1800, 1, 1);
 
                     foreach (ConversationWeek conv in Weeks)
                     {
@@ -319,7 +319,7 @@ namespace DorriTor
                     bool printedHeader = false;
                     byte[] data = null;
 
-                    DateTime lastDateTime = DateTime.Now;
+                    DateTime lastDateTime = new DateTime(1800, 1, 1);
 
                     foreach (ConversationWeek conv in Weeks)
                     {

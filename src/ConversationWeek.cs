@@ -139,7 +139,7 @@ namespace DorriTor {
 			// loaded and is not retried until Clear is called.
 			Loaded = true;
 			using ( var l_webClient = new WebClient() ) {
-				var l_url = new Uri( "https://127.0.0.1/history/?im=" + Uri.EscapeDataString( Conversation.User.Username ) + "&conversation=" + Conversation.ID + "&week=" + Week + "&year=" + Year + "&type=" + Conversation.Type );
+				var l_url = new Uri( "https://127.0.0.1/history/?im=" + Uri.EscapeDataString( Conversation.User.Username ) + "&conversation=" + Uri.EscapeDataString( Conversation.ID ) + "&week=" + Week + "&year=" + Year + "&type=" + Uri.EscapeDataString( Conversation.Type ) );
 				DebugLog.Add( DebugLog.Normal, "History Message Request: " + l_url );
 				l_webClient.DownloadDataCompleted += new DownloadDataCompletedEventHandler( HistoryDownloaded );
 				l_webClient.DownloadDataAsync( l_url );

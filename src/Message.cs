@@ -59,7 +59,7 @@ namespace DorriTor
                     string l_url = l_match.Groups[1].Value;
                     string l_display = l_match.Groups[2].Value;
 
-                    Uri l_uri = new Uri(l_url);
+                    Uri l_uri = new Uri(l_url, UriKind.RelativeOrAbsolute);
                     if (IsWebUri(l_uri))
                     {
                         Hyperlink l_hyperLink = new Hyperlink(new Run(l_display));

@@ -217,6 +217,8 @@ namespace DorriTor
       // be picked again.
       x_conversationList.SelectedItem = null;
 
+      x_mediaViewer.User = null;
+      x_mediaViewer.Visibility = Visibility.Hidden;
       x_calendarAndMessages.Conversation = null;
       x_calendarAndMessages.Visibility = Visibility.Hidden;
       x_conversationListFilterItems.Visibility = Visibility.Visible;

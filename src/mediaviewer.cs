@@ -113,10 +113,9 @@ namespace DorriTor
 			{
 				// Refresh the page.
 				User user = this.User;
-				// Clearing the field first makes the setter's equality check fail, so assigning
-				// the same user again unsubscribes, resubscribes and calls RequestMedia, forcing a
-				// reload.
-				m_user = null;
+				// Clearing the user first unsubscribes, so assigning the same user again
+				// subscribes once and calls RequestMedia, forcing a reload.
+				this.User = null;
 				this.User = user;
 			});
 		}
