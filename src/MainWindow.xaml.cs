@@ -2223,10 +2223,12 @@ namespace DorriTor
 		}
 
 		/// <summary>
-		/// The log rows are read again from the log folder each time the Logs page is shown (and,
-		/// needlessly but harmlessly, when it is hidden).
+		/// The log rows are read again from the log folder each time the Logs page is shown.
 		/// </summary>
 		private void					x_logs_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e){
+			if (!(bool)e.NewValue){
+				return;
+			}
 			x_logList.Items.Clear();
 			foreach (FileInfo l_file in new DirectoryInfo(m_server.LogDirectory).GetFiles()){
 				x_logList.Items.Add(new Log { Name = l_file.Name, Path = l_file.FullName, Size = Utilities.FileSizePrint(l_file.Length), SizeSort = l_file.Length, DateModified = l_file.LastWriteTime.ToString(), DateModifiedSort = l_file.LastWriteTime });

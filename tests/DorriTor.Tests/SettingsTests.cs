@@ -7,6 +7,21 @@ namespace DorriTor.Tests
 {
     public class SettingsTests
     {
+        private static readonly byte[] s_aesKey = Key(7);
+        private static readonly byte[] s_hmacKey = Key(8);
+
+        private static byte[] Key(int a_seed)
+        {
+            byte[] l_key = new byte[32];
+            new Random(a_seed).NextBytes(l_key);
+            return l_key;
+        }
+
+        private static ActiveDirectory Directory(string a_file, byte[] a_aesKey, byte[] a_hmacKey)
+        {
+            return new ActiveDirectory(new Config(a_file, "ldap", null), null, "example.com", a_aesKey, a_hmacKey);
+        }
+
         [Fact]
         public void LicenseKeyParseRefusesKeysNotMadeForTheDomain()
         {
@@ -71,14 +86,8 @@ namespace DorriTor.Tests
         {
             using (TempFolder l_folder = new TempFolder())
             {
-                byte[] l_aesKey = new byte[32];
-                byte[] l_hmacKey = new byte[32];
-                new Random(7).NextBytes(l_aesKey);
-                new Random(8).NextBytes(l_hmacKey);
                 string l_file = l_folder.File("ldap.conf");
-                Config l_config = new Config(l_file, "ldap", null);
-
-                ActiveDirectory l_directory = new ActiveDirectory(l_config, null, "Example.com", l_aesKey, l_hmacKey);
+                ActiveDirectory l_directory = new ActiveDirectory(new Config(l_file, "ldap", null), null, "Example.com", s_aesKey, s_hmacKey);
                 l_directory.Username = "admin@example.com";
                 l_directory.Password = "";
                 l_directory.Server = "dc1.example.com";
@@ -88,7 +97,7 @@ namespace DorriTor.Tests
                 l_directory.Write();
                 Assert.DoesNotContain("admin@example.com", File.ReadAllText(l_file));
 
-                ActiveDirectory l_read = new ActiveDirectory(new Config(l_file, "ldap", null), null, "example.com", l_aesKey, l_hmacKey);
+                ActiveDirectory l_read = Directory(l_file, s_aesKey, s_hmacKey);
                 Assert.Equal("admin@example.com", l_read.Username);
                 Assert.Equal("", l_read.Password);
                 Assert.Equal("dc1.example.com", l_read.Server);
@@ -102,9 +111,27 @@ namespace DorriTor.Tests
                 l_cipher[20] ^= 1;
                 l_fields[1] = Convert.ToBase64String(l_cipher);
                 l_changed.SetValue("selteren.ldap.domain", string.Join(" ", l_fields), false);
-                Assert.Equal("", new ActiveDirectory(l_changed, null, "example.com", l_aesKey, l_hmacKey).Username);
+                Assert.Equal("", new ActiveDirectory(l_changed, null, "example.com", s_aesKey, s_hmacKey).Username);
                 // Another key pair reads nothing either.
-                Assert.Equal("", new ActiveDirectory(new Config(l_file, "ldap", null), null, "example.com", l_hmacKey, l_aesKey).Username);
+                Assert.Equal("", Directory(l_file, s_hmacKey, s_aesKey).Username);
+            }
+        }
+
+        [Fact]
+        public void DirectoryLineSavesDNsWithoutOuterSpaces()
+        {
+            using (TempFolder l_folder = new TempFolder())
+            {
+                string l_file = l_folder.File("ldap.conf");
+                ActiveDirectory l_directory = Directory(l_file, s_aesKey, s_hmacKey);
+                l_directory.Server = "dc1.example.com";
+                l_directory.UsersDN = "  OU=My Team , DC=example,DC=com ";
+                l_directory.Write();
+
+                // Fields: domain, username, password, server, port, users DN, groups DN.
+                string[] l_fields = new Config(l_file, "ldap", null).Value("selteren.ldap.domain", "").Split(' ');
+                Assert.Equal("OU=My%20Team,DC=example,DC=com", l_fields[5]);
+                Assert.Equal("OU=My Team,DC=example,DC=com", Directory(l_file, s_aesKey, s_hmacKey).UsersDN);
             }
         }
 
