@@ -789,6 +789,7 @@ namespace DorriTor
 
                                 // Just in case
                                 l_importEvent.Group.ID  = l_id;
+                                l_importEvent.Group.Parent = l_parent;
                             }
 
                             // Update it

@@ -475,14 +475,15 @@ namespace DorriTor
         {
             try
             {
+                // e.Result throws if the download failed. The exception is logged below,
+                // WriteChanges is left as it was and ImageUpdated is not raised.
+                byte[] result = e.Result;
                 // WriteChanges is switched off while the downloaded bytes are assigned, so the
                 // avatar just fetched is not hashed and uploaded back. The previous value is
                 // restored afterwards.
                 bool tmp = WriteChanges;
                 WriteChanges = false;
-                // e.Result throws if the download failed. The exception is logged below and
-                // ImageUpdated is not raised.
-                Image = e.Result;
+                Image = result;
                 WriteChanges = tmp;
                 if (ImageUpdated != null) ImageUpdated(this, null);
                 DebugLog.Add(DorriTor.DebugLog.Normal, "User Image Request Success: " + Image.Length + " bytes.");

@@ -132,21 +132,26 @@ namespace DorriTor
                 // offered, plus a "Load more..." trigger that fetches the full list.
                 if (this.User.ActiveDirectoryGroups.Count == 0)
                 {
-                    foreach (Group l_group in this.Domain.Groups)
+                    // The users preview opens this window with no domain, so it has no group to
+                    // show and no directory to load more from
+                    if (this.Domain != null)
                     {
-                        if (l_group.ID == this.User.Group)
+                        foreach (Group l_group in this.Domain.Groups)
                         {
-                            ComboBoxItem l_cbi = new ComboBoxItem();
-                            l_cbi.Content = l_group.ToString();
-                            l_cbi.DataContext = l_group;
-                            l_cbi.IsSelected = true;
-                            this.x_groupCombo.Items.Add(l_cbi);
+                            if (l_group.ID == this.User.Group)
+                            {
+                                ComboBoxItem l_cbi = new ComboBoxItem();
+                                l_cbi.Content = l_group.ToString();
+                                l_cbi.DataContext = l_group;
+                                l_cbi.IsSelected = true;
+                                this.x_groupCombo.Items.Add(l_cbi);
+                            }
                         }
+                        ComboBoxItem l_cbi2 = new ComboBoxItem();
+                        l_cbi2.Content = "Load more...";
+                        l_cbi2.DataContext = null;
+                        this.x_groupCombo.Items.Add(l_cbi2);
                     }
-                    ComboBoxItem l_cbi2 = new ComboBoxItem();
-                    l_cbi2.Content = "Load more...";
-                    l_cbi2.DataContext = null;
-                    this.x_groupCombo.Items.Add(l_cbi2);
                 }
                 else
                 {

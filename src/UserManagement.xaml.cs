@@ -54,10 +54,10 @@ namespace DorriTor
                 mSelectedGroup = mSelectedItem.DataContext as Group;
             }
 
-            // A non-null selected item passes true here. When the domain row (null DataContext)
-            // was the selection, the flag is true and the group is null, so neither the domain row
-            // nor any group is reselected.
-            GroupListUpdate(mSelectedGroup, mSelectedItem == null ? false : true);
+            // With no row selected (All Users) the flag is true, so no row is reselected. When the
+            // domain row (null DataContext) was the selection, the flag is false and the group is
+            // null, so the domain row is selected again.
+            GroupListUpdate(mSelectedGroup, mSelectedItem == null);
             UserListUpdate(true);
         }
 

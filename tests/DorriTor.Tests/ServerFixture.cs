@@ -108,6 +108,23 @@ namespace DorriTor.Tests
         }
 
         /// <summary>
+        /// The program's log so far, read while it may be written. DebugLog joins its folder and
+        /// file name with a backslash, which on Linux names a file beside the folder.
+        /// </summary>
+        public string LogText()
+        {
+            string l_path = Folder.Path + "\\dorritor.debug.log";
+            if (!File.Exists(l_path))
+            {
+                return "";
+            }
+            using (StreamReader l_reader = new StreamReader(new FileStream(l_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return l_reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
         /// Starts a request of the program's and waits until its completion calls back. The
         /// program's WebClient posts its completion to the current context, so none is set.
         /// </summary>

@@ -81,6 +81,20 @@ namespace DorriTor.Tests
         }
 
         [Fact]
+        public void AnEditAfterAFailedAvatarFetchStillReachesTheServer()
+        {
+            User l_user = Alice();
+            // The server has no image of this hash, so the fetch that reading Image starts fails.
+            l_user.AvatarHash = "0123456789abcdef0123456789abcdef01234567";
+            l_user.WriteChanges = true;
+            Assert.Null(l_user.Image);
+            m_server.Until(() => m_server.LogText().Contains("User Image Request Exception"));
+
+            l_user.Country = "NZ";
+            m_server.Until(() => (string)ServerUser().Element("country") == "NZ");
+        }
+
+        [Fact]
         public void HistoryListsConversationsAndAWeekBringsItsMessagesWithDayHeaders()
         {
             Conversation l_conversation = LoadHistory(Alice(), "c1");
