@@ -44,6 +44,9 @@ namespace DorriTor
         x_loading.Visibility = Visibility.Visible;
         x_loadingText.Text = "Loading...";
         x_calendarAndMessages.Visibility = Visibility.Hidden;
+        // The media view shows the previous user's files, so it is closed as well.
+        x_mediaViewer.User = null;
+        x_mediaViewer.Visibility = Visibility.Hidden;
 
         if (User != null)
         {
@@ -127,9 +130,10 @@ namespace DorriTor
       }
 
       // Any filter change or reload closes the open conversation, since it may no longer be
-      // listed.
+      // listed, and shows the list again.
       x_calendarAndMessages.Conversation = null;
       x_calendarAndMessages.Visibility = Visibility.Hidden;
+      x_conversationListFilterItems.Visibility = Visibility.Visible;
 
       if (x_conversationList.Items.Count != l_list.Count || l_same == false)
       {
