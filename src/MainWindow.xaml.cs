@@ -906,6 +906,7 @@ namespace DorriTor
 
 		private void x_mediaS3AccessKeyEdit_KeyUp(object sender, System.Windows.Input.KeyEventArgs e){
 			if (e.Key == Key.Escape){
+				x_mediaS3AccessKeyEdit.Text = m_server.S3AccessKey;
 				S3Update();
 				x_dashboardScrollviewer.Focus();
 			}
@@ -932,6 +933,7 @@ namespace DorriTor
 
 		private void x_mediaS3SecretKeyEdit_KeyUp(object sender, System.Windows.Input.KeyEventArgs e){
 			if (e.Key == Key.Escape){
+				x_mediaS3SecretKeyEdit.Text = m_server.S3Secret;
 				S3Update();
 				x_dashboardScrollviewer.Focus();
 			}
@@ -1056,6 +1058,7 @@ namespace DorriTor
 
 		private void x_userDirectoryServerEdit_KeyUp(object sender, System.Windows.Input.KeyEventArgs e){
 			if (e.Key == Key.Escape){
+				x_userDirectoryServerEdit.Text = m_server.CurrentDomain.ActiveDirectory.Server;
 				UserDirectoryUpdate();
 				x_dashboardScrollviewer.Focus();
 			}
@@ -1109,6 +1112,7 @@ namespace DorriTor
 
 		private void x_userDirectoryServerPortEdit_KeyUp(object sender, System.Windows.Input.KeyEventArgs e){
 			if (e.Key == Key.Escape){
+				x_userDirectoryServerPortEdit.Text = m_server.CurrentDomain.ActiveDirectory.ServerPort.ToString();
 				UserDirectoryUpdate();
 				x_dashboardScrollviewer.Focus();
 			}
@@ -1127,6 +1131,7 @@ namespace DorriTor
 
 		private void x_userDirectoryUsersDNEdit_KeyUp(object sender, System.Windows.Input.KeyEventArgs e){
 			if (e.Key == Key.Escape){
+				x_userDirectoryUsersDNEdit.Text = m_server.CurrentDomain.ActiveDirectory.UsersDN;
 				UserDirectoryUpdate();
 				x_dashboardScrollviewer.Focus();
 				x_userDirectoryUsersDN.Visibility = Visibility.Visible;
@@ -1151,6 +1156,7 @@ namespace DorriTor
 
 		private void x_userDirectoryGroupsDNEdit_KeyUp(object sender, System.Windows.Input.KeyEventArgs e){
 			if (e.Key == Key.Escape){
+				x_userDirectoryGroupsDNEdit.Text = m_server.CurrentDomain.ActiveDirectory.GroupsDN;
 				UserDirectoryUpdate();
 				x_dashboardScrollviewer.Focus();
 				x_userDirectoryGroupsDN.Visibility = Visibility.Visible;
@@ -1183,6 +1189,7 @@ namespace DorriTor
 
 		private void x_userDirectoryUsernameEdit_KeyUp(object sender, System.Windows.Input.KeyEventArgs e){
 			if (e.Key == Key.Escape){
+				x_userDirectoryUsernameEdit.Text = m_server.CurrentDomain.ActiveDirectory.Username;
 				UserDirectoryUpdate();
 				x_dashboardScrollviewer.Focus();
 			}
@@ -1201,6 +1208,7 @@ namespace DorriTor
 
 		private void x_userDirectoryPasswordEdit_KeyUp(object sender, System.Windows.Input.KeyEventArgs e){
 			if (e.Key == Key.Escape){
+				x_userDirectoryPasswordEdit.Password = m_server.CurrentDomain.ActiveDirectory.Password;
 				UserDirectoryUpdate();
 				x_dashboardScrollviewer.Focus();
 			}

@@ -127,7 +127,13 @@ namespace DorriTor
 
 				worker.RunWorkerCompleted += (object s, RunWorkerCompletedEventArgs args) =>
 				{
-					// Runs on the UI thread, so handlers may touch controls.
+					// Runs on the UI thread, after the rows that RequestDNS queued, so each row
+					// can show the address check's result; handlers may touch controls.
+					foreach (PodServer l_server in x_serverList.Items)
+					{
+						l_server.Status = l_server.IPAddresses.Length > 0 ? "Validated." : "No DNS records.";
+					}
+					x_serverList.Items.Refresh();
 					if (Done != null)
 						Done(this, null);
 				};
