@@ -197,7 +197,9 @@ namespace SelterenServer
 		}
 
 		/// <summary>
-		/// Changes whichever fields the request carries; all are checked before any is changed.
+		/// Changes whichever fields the request carries; all are checked before any is changed. A
+		/// user that changes group with no policy given, and was on the old group's policy, takes
+		/// the new group's (Domain.SetGroupForUser).
 		/// </summary>
 		public XElement ChangeUser(ApiRequest a_request)
 		{
@@ -229,6 +231,12 @@ namespace SelterenServer
 					{
 						l_user.Element.SetElementValue(l_field, l_value);
 					}
+				}
+				int				l_oldGroupID = (int)l_user.Element.Element("group")!;
+				if (l_policyID == null && l_groupID != null && l_groupID != l_oldGroupID
+					&& (int)l_user.Element.Element("policy")! == InheritedPolicy(l_domain, l_oldGroupID))
+				{
+					l_policyID = InheritedPolicy(l_domain, l_groupID.Value);
 				}
 				SetIfGiven(l_user.Element, "flags", l_flags);
 				SetIfGiven(l_user.Element, "gender", l_gender);
@@ -366,6 +374,11 @@ namespace SelterenServer
 			}
 		}
 
+		/// <summary>
+		/// A group that changes parent with no policy given, and was on the old parent's policy,
+		/// takes the new parent's (Domain.SetParentForGroup); a policy change then moves its
+		/// members along (SetGroupPolicy).
+		/// </summary>
 		public XElement ChangeGroup(ApiRequest a_request)
 		{
 			string		l_domainName = a_request.Require("domain");
@@ -401,8 +414,17 @@ namespace SelterenServer
 						l_group.SetElementValue(l_field, l_value);
 					}
 				}
+				int				l_oldParentID = (int)l_group.Element("parent")!;
+				if (l_policyID == null && l_parentID != null && l_parentID != l_oldParentID
+					&& (int)l_group.Element("policy")! == InheritedPolicy(l_domain, l_oldParentID))
+				{
+					l_policyID = InheritedPolicy(l_domain, l_parentID.Value);
+				}
 				SetIfGiven(l_group, "parent", l_parentID);
-				SetIfGiven(l_group, "policy", l_policyID);
+				if (l_policyID != null)
+				{
+					SetGroupPolicy(l_domain, l_group, l_policyID.Value);
+				}
 				return new XElement(l_group);
 			}
 		}
@@ -417,6 +439,41 @@ namespace SelterenServer
 				l_domain.Groups.Remove(FindGroup(l_domain, l_groupID));
 				return new List<XElement>();
 			}
+		}
+
+		/// <summary>
+		/// A group's users and child groups that were on its old policy follow it to the new one,
+		/// and so on down (Domain.SetPolicyForGroup and SetPolicyForUsers).
+		/// </summary>
+		void SetGroupPolicy(DomainState a_domain, XElement a_group, int a_policyID)
+		{
+			int			l_groupID = (int)a_group.Attribute("id")!;
+			int			l_oldPolicyID = (int)a_group.Element("policy")!;
+			string		l_domainName = a_domain.Element.Attribute("name")!.Value;
+			a_group.SetElementValue("policy", a_policyID);
+			if (l_oldPolicyID == a_policyID)
+			{
+				return;
+			}
+			foreach (UserState l_user in m_users.Where(a_user => string.Equals(DomainOf(a_user.Im), l_domainName, StringComparison.OrdinalIgnoreCase)
+				&& (int)a_user.Element.Element("group")! == l_groupID && (int)a_user.Element.Element("policy")! == l_oldPolicyID))
+			{
+				l_user.Element.SetElementValue("policy", a_policyID);
+			}
+			foreach (XElement l_child in a_domain.Groups.Where(a_child => (int)a_child.Element("parent")! == l_groupID && (int)a_child.Element("policy")! == l_oldPolicyID).ToList())
+			{
+				SetGroupPolicy(a_domain, l_child, a_policyID);
+			}
+		}
+
+		/// <summary>
+		/// The policy a member of the group inherits: the group's, or the domain's for 0 or a group
+		/// that isn't there.
+		/// </summary>
+		static int InheritedPolicy(DomainState a_domain, int a_groupID)
+		{
+			XElement?	l_group = a_domain.Groups.FirstOrDefault(a_group => (int)a_group.Attribute("id")! == a_groupID);
+			return l_group != null ? (int)l_group.Element("policy")! : a_domain.Policy;
 		}
 
 		static XElement FindGroup(DomainState a_domain, int a_id)
