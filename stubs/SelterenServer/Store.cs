@@ -153,9 +153,16 @@ namespace SelterenServer
 			lock (m_lock)
 			{
 				FindDomain(l_domainName);
-				return m_users.Where(a_user => string.Equals(DomainOf(a_user.Im), l_domainName, StringComparison.OrdinalIgnoreCase))
-					.Select(a_user => new XElement(a_user.Element)).ToList();
+				return UsersOf(l_domainName).Select(a_user => new XElement(a_user.Element)).ToList();
 			}
+		}
+
+		/// <summary>
+		/// The users whose address is in the domain.
+		/// </summary>
+		IEnumerable<UserState> UsersOf(string a_domainName)
+		{
+			return m_users.Where(a_user => string.Equals(DomainOf(a_user.Im), a_domainName, StringComparison.OrdinalIgnoreCase));
 		}
 
 		/// <summary>
@@ -449,14 +456,13 @@ namespace SelterenServer
 		{
 			int			l_groupID = (int)a_group.Attribute("id")!;
 			int			l_oldPolicyID = (int)a_group.Element("policy")!;
-			string		l_domainName = a_domain.Element.Attribute("name")!.Value;
 			a_group.SetElementValue("policy", a_policyID);
 			if (l_oldPolicyID == a_policyID)
 			{
 				return;
 			}
-			foreach (UserState l_user in m_users.Where(a_user => string.Equals(DomainOf(a_user.Im), l_domainName, StringComparison.OrdinalIgnoreCase)
-				&& (int)a_user.Element.Element("group")! == l_groupID && (int)a_user.Element.Element("policy")! == l_oldPolicyID))
+			foreach (UserState l_user in UsersOf(a_domain.Element.Attribute("name")!.Value)
+				.Where(a_user => (int)a_user.Element.Element("group")! == l_groupID && (int)a_user.Element.Element("policy")! == l_oldPolicyID))
 			{
 				l_user.Element.SetElementValue("policy", a_policyID);
 			}
