@@ -108,17 +108,15 @@ namespace DorriTor.Tests
         }
 
         /// <summary>
-        /// The program's log so far, read while it may be written. DebugLog joins its folder and
-        /// file name with a backslash, which on Linux names a file beside the folder.
+        /// The program's log so far, read while it may be written.
         /// </summary>
         public string LogText()
         {
-            string l_path = Folder.Path + "\\dorritor.debug.log";
-            if (!File.Exists(l_path))
+            if (!File.Exists(Folder.LogFile))
             {
                 return "";
             }
-            using (StreamReader l_reader = new StreamReader(new FileStream(l_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            using (StreamReader l_reader = new StreamReader(new FileStream(Folder.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 return l_reader.ReadToEnd();
             }

@@ -150,8 +150,7 @@ namespace DorriTor.Tests
                 l_log.Add(DebugLog.Warning, "dropped at error level");
                 l_log.Add(DebugLog.Error, "kept error");
 
-                // The program joins its folder and file name with a backslash.
-                string l_text = File.ReadAllText(l_folder.Path + "\\dorritor.debug.log");
+                string l_text = File.ReadAllText(l_folder.LogFile);
                 Assert.Contains("newpassword=*******&x=1", l_text);
                 Assert.Contains("password=****", l_text);
                 Assert.DoesNotContain("Secret1", l_text);

@@ -16,6 +16,15 @@ namespace DorriTor.Tests
 
         public string Path { get; }
 
+        /// <summary>
+        /// The program's log for a DebugLog of this folder. DebugLog joins its folder and file
+        /// name with a backslash, which on Linux names a file beside the folder.
+        /// </summary>
+        public string LogFile
+        {
+            get { return Path + "\\dorritor.debug.log"; }
+        }
+
         public string File(string a_name)
         {
             return System.IO.Path.Combine(Path, a_name);
@@ -26,9 +35,7 @@ namespace DorriTor.Tests
             try
             {
                 Directory.Delete(Path, true);
-                // DebugLog joins its folder and file name with a backslash, which on Linux
-                // names a file beside the folder.
-                System.IO.File.Delete(Path + "\\dorritor.debug.log");
+                System.IO.File.Delete(LogFile);
             }
             catch (IOException)
             {
