@@ -88,13 +88,12 @@ namespace DorriTor
 
 		public void						DomainListSetup(){
 
-			// The "/domain" argument is acted on once. "add" is cleared so that a later call shows
-			// the plain list. A name matches case-insensitively; no match falls through to the
+			// The "/domain" argument is acted on once. "add" is cleared by WizardSetup once the
+			// wizard shows, so that a later call shows the plain list and the elevation relaunch
+			// still carries it. A name matches case-insensitively; no match falls through to the
 			// list.
 			if (m_argsDomain && m_argsDomainValue != null) {
 				if (m_argsDomainValue.ToLower() == "add") {
-					m_argsDomain = false;
-					m_argsDomainValue = null;
 					WizardSetup();
 					return;
 				}
@@ -175,6 +174,9 @@ namespace DorriTor
 				x_elevation.Visibility = Visibility.Visible;
 				return;
 			}
+			// Past the elevation check the "/domain" argument has been acted on.
+			m_argsDomain = false;
+			m_argsDomainValue = null;
 
 			// A second call, for example after the wizard has finished and domains were
 			// re-requested, closes the window instead of rebuilding the wizard.

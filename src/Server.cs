@@ -27,6 +27,10 @@ namespace DorriTor
         // Windows
         private MainWindow                              m_mainWindow;
 
+        // The domain's policy from an import's "Update Domain" reply, for a retry or skip of that list
+        private List<ImportEvent>                       m_importDomainList;
+        private int                                     m_importDomainPolicy;
+
         // Errors
         public Exception                                ValidationException;
         public Exception                                CopyException;
@@ -1011,6 +1015,11 @@ namespace DorriTor
                 l_domainSet = true;
                 l_domainPolicy = CurrentDomain.Policy;
             }
+            else if (a_list == m_importDomainList)
+            {
+                l_domainSet = true;
+                l_domainPolicy = m_importDomainPolicy;
+            }
 
             // Our background worker
             BackgroundWorker    l_worker            = new BackgroundWorker();
@@ -1143,6 +1152,8 @@ namespace DorriTor
                                     // Only the policy is kept
                                     l_domainSet                             = true;
                                     l_domainPolicy                          = Convert.ToInt32(l_policy);
+                                    m_importDomainList                      = a_list;
+                                    m_importDomainPolicy                    = l_domainPolicy;
                                 }
 
                                 // Group
