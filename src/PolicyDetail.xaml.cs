@@ -517,6 +517,8 @@ namespace DorriTor
         private void x_policyFacebook_Click(object sender, RoutedEventArgs e)
         {
             Policy.PolicyFacebook = x_policyFacebook.IsChecked.Equals(true);
+
+            MailUpdate();
         }
 
         /// <summary>
@@ -582,6 +584,8 @@ namespace DorriTor
         private void x_policyMyspaceIM_Click(object sender, RoutedEventArgs e)
         {
             Policy.PolicyMyspaceIM = x_policyMyspaceIM.IsChecked.Equals(true);
+
+            MailUpdate();
         }
 
         private void x_policyTwitter_Click(object sender, RoutedEventArgs e)

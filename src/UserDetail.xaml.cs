@@ -485,7 +485,9 @@ namespace DorriTor
         {
             this.x_password.Visibility = Visibility.Collapsed;
             this.x_passwordEdit.Visibility = Visibility.Visible;
-            this.x_passwordEdit.Password = this.User.Password;
+            // The box opens on the mask, which the Password setter ignores, so leaving it
+            // unchanged sends nothing.
+            this.x_passwordEdit.Password = this.User.PasswordString;
             this.x_passwordEdit.SelectAll();
             this.x_passwordEdit.Focus();
         }
@@ -560,7 +562,8 @@ namespace DorriTor
         {
             if (e.Key == Key.Escape)
             {
-                this.x_passwordEdit.Password = this.User.Password;
+                // An existing user's box gets the mask back, so the cancelled edit sends nothing.
+                this.x_passwordEdit.Password = this.User.New ? this.User.Password : this.User.PasswordString;
                 // Moving focus to the scroll viewer, which is focusable, triggers
                 // LostKeyboardFocus, and that commits the value and closes the editor.
                 this.x_accountScrollviewer.Focus();
