@@ -262,6 +262,12 @@ namespace DorriTor
           catch
           {
           }
+
+          // The latest week is requested after today is shown, so the jump waits for its messages.
+          if (Conversation.Weeks.Count > 0)
+          {
+            Conversation.Weeks[Conversation.Weeks.Count - 1].RequestMessages();
+          }
         }
       }
     }
