@@ -315,9 +315,13 @@ namespace DorriTor
             }
         }
 
-        protected string PathNameForGroup(Group a_group, Dictionary<string, Group> a_groupCacheList)
+        protected string PathNameForGroup(Group a_group, Dictionary<string, Group> a_groupCacheList, HashSet<Group> a_path = null)
         {
-            if (a_group.PendingActiveDirectoryGroup == null)
+            // a_path holds the groups already on this path, so groups whose pending groups
+            // lead back to each other end the path where it would repeat.
+            a_path = a_path ?? new HashSet<Group>();
+            a_path.Add(a_group);
+            if (a_group.PendingActiveDirectoryGroup == null || a_path.Contains(a_group.PendingActiveDirectoryGroup))
             {
                 return a_group.DisplayName;
             }
@@ -329,7 +333,7 @@ namespace DorriTor
                 {
                     // Recurses up the pending-group chain. For example, if East's pending group is
                     // Sales and Sales's is Company, the path is "Company/Sales/East".
-                    return PathNameForGroup(aGroup, a_groupCacheList) + "/" + a_group.DisplayName;
+                    return PathNameForGroup(aGroup, a_groupCacheList, a_path) + "/" + a_group.DisplayName;
                 }
             }
 
@@ -394,7 +398,13 @@ namespace DorriTor
                     if (objectClassCollection.Contains("group"))
                     {
                         // Group results are not imported themselves. Their members are searched
-                        // recursively, using the same credential rule as the root.
+                        // recursively, using the same credential rule as the root. The group's
+                        // own DN is cached first, so a member group that lists it back is not
+                        // searched again.
+                        if (entry.Properties.Contains("distinguishedName"))
+                        {
+                            a_dnCacheList[(string)entry.Properties["distinguishedName"][0]] = true;
+                        }
                         foreach (string n in entry.Properties["member"])
                         {
                             // Check dn cache list, otherwise we could have an infinite loop (circular references)    
@@ -414,6 +424,7 @@ namespace DorriTor
                                 string dn = entry.Properties.Contains("distinguishedName") ? (string)entry.Properties["distinguishedName"][0] : null;
                                 DebugLog.Add(DebugLog.Normal, "Searching DN: " + n + " which is a member of " + (dn == null ? "unknown" : dn) + ".");
                                 GenerateUsersFromDN(ref a_count, a_worker, nextEntry, a_list, a_groupCacheList, a_emailCacheList, a_dnCacheList);
+                                nextEntry.Close();
                             }
                         }
                     }
@@ -711,6 +722,7 @@ namespace DorriTor
                         rootGroupEntry = new DirectoryEntry("LDAP://" + Server + ":" + ServerPort + "/" + GroupsDN);
                     }
                     GenerateGroupList(a_worker, rootGroupEntry, groupCacheList);
+                    rootGroupEntry.Close();
                 }
 
                 // Users are searched only after the group cache is complete. User lookups need the
@@ -728,9 +740,10 @@ namespace DorriTor
             }
             catch (Exception err)
             {
-                // On failure, Users is null and Loaded stays false. Loading is not cleared here.
+                // On failure, Users is null and Loaded stays false. Loading ends here too.
                 Error = err.Message.Trim();
                 Users = null;
+                Loading = false;
             }
         }
 

@@ -68,7 +68,7 @@ namespace DorriTor
 					certGen.SetSubjectDN(new X509Name("CN=" + name));
 					certGen.SetPublicKey(keyPair.Public);
 
-					certGen.SetSignatureAlgorithm("SHA1WithRSAEncryption");
+					certGen.SetSignatureAlgorithm("SHA256WithRSAEncryption");
 
 					// With three subjects, for example, count is 2 and subjects 1 and 2 fill the
 					// alternative-name sequence.

@@ -251,8 +251,8 @@ namespace DorriTor
 			foreach (DriveInfo d in allDrives)
 			{
 				// The drive is matched by comparing the config directory's root with each drive
-				// root, ignoring case.
-				DirectoryInfo info = new DirectoryInfo( Path.GetDirectoryName(m_file) );
+				// root, ignoring case. The full path gives a bare file name its folder.
+				DirectoryInfo info = new DirectoryInfo( Path.GetDirectoryName(Path.GetFullPath(m_file)) );
 				if (info.Root.ToString().ToLower().Equals(d.RootDirectory.ToString().ToLower()))
 				{
 					if (d.IsReady == true) 

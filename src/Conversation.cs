@@ -251,7 +251,10 @@ namespace DorriTor
         public delegate void ConversationLoadedHandler(object sender, EventArgs e);
         public event ConversationLoadedHandler ConversationUpdated;
 
-        public void ExportAll(string a_filename)
+        /// <summary>
+        /// Returns false, and logs why, when the file can't be made or written.
+        /// </summary>
+        public bool ExportAll(string a_filename)
         {
             try
             {
@@ -300,13 +303,16 @@ namespace DorriTor
                         fileStream.Write(data, 0, data.Length);
                     }
                 }
+                return true;
             }
-            catch
+            catch (Exception e)
             {
+                DebugLog.Add(DorriTor.DebugLog.Error, "Conversation export error: " + e);
+                return false;
             }
         }
 
-        public void ExportDay(DateTime a_date, string a_filename)
+        public bool ExportDay(DateTime a_date, string a_filename)
         {
             try
             {
@@ -337,9 +343,12 @@ namespace DorriTor
                         fileStream.Write(data, 0, data.Length);
                     }
                 }
+                return true;
             }
-            catch
+            catch (Exception e)
             {
+                DebugLog.Add(DorriTor.DebugLog.Error, "Conversation export error: " + e);
+                return false;
             }
         }
 

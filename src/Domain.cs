@@ -254,7 +254,15 @@ namespace DorriTor
 				System.Xml.XmlNodeList l_elements = l_xml.SelectNodes("/response/user");
 				foreach (System.Xml.XmlNode l_node in l_elements)
 				{
-					AddUserFromXML(l_node);
+					// A user that can't be read is logged and skipped, and the rest still load.
+					try
+					{
+						AddUserFromXML(l_node);
+					}
+					catch (System.Exception l_exception)
+					{
+						DebugLog.Add(DorriTor.DebugLog.Error, "User Exception: " + l_exception);
+					}
 				}
 
 				DebugLog.Add(DorriTor.DebugLog.Normal, "User Response: " + Users.Count + " users.");
@@ -898,9 +906,9 @@ namespace DorriTor
 							l_user.ActiveDirectoryGroups.Sort((Group a_group1, Group a_group2) => a_group1.PathName.CompareTo(a_group2.PathName));
 						}
 						string		l_userGroupName = null;
-						// A user whose group is unknown keeps the copied directory groups but gets
-						// no pending group.
-						if (l_idsToNames.ContainsKey(l_user.Group) == false)
+						// A user whose group is unknown, or who has no directory groups, keeps the
+						// copied directory groups but gets no pending group.
+						if (l_idsToNames.ContainsKey(l_user.Group) == false || l_user.ActiveDirectoryGroups == null)
 						{
 							break;
 						}

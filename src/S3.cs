@@ -6,6 +6,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml;
@@ -78,9 +79,9 @@ namespace DorriTor
         }
 
         /// <summary>
-        /// Sends one PUT that creates a private bucket. It returns true when "200" appears anywhere
-        /// in the raw response, and otherwise stores the service's error message in ErrorMessage
-        /// when one can be parsed.
+        /// Sends one PUT that creates a private bucket. It returns true when the response's status
+        /// line is 200, and otherwise stores the service's error message in ErrorMessage when one
+        /// can be parsed.
         /// </summary>
         public bool CreateBucket(DebugLog a_debugLog, string a_key, string a_secret, byte[] a_aesKey, string a_region, string a_bucketName)
         {
@@ -153,9 +154,8 @@ namespace DorriTor
                         StreamReader sr = new StreamReader(netStream);
                         string response = sr.ReadToEnd();
 
-                        // A plain substring test for "200", which can also match digits elsewhere
-                        // in the response.
-                        if (response.IndexOf("200") != -1)
+                        // Only the status line counts, as "200" may stand elsewhere in a failure.
+                        if (Regex.IsMatch(response, "^HTTP/[0-9.]+ 200 "))
                         {
                             a_debugLog.Add(DebugLog.Normal, "S3 Bucket Create Success: " + a_bucketName + " (" + a_region + ")");
                             return true;
@@ -219,8 +219,8 @@ namespace DorriTor
         }
 
         /// <summary>
-        /// Signs a GET of the account's bucket list. Without a_requireBuckets, any response
-        /// containing "200" validates the keys. With it, all four named buckets must be listed.
+        /// Signs a GET of the account's bucket list. Without a_requireBuckets, a 200 status line
+        /// validates the keys. With it, all four named buckets must be listed.
         /// </summary>
         public bool Validate(DebugLog a_debugLog, Config a_s3Config, string a_key, string a_secret, byte[] a_aesKey, bool a_requireBuckets)
         {
@@ -269,7 +269,7 @@ namespace DorriTor
                         StreamReader sr = new StreamReader(netStream);
                         string response = sr.ReadToEnd();
 
-                        if (response.IndexOf("200") != -1)
+                        if (Regex.IsMatch(response, "^HTTP/[0-9.]+ 200 "))
                         {
                             if (!a_requireBuckets)
                             {

@@ -129,6 +129,7 @@ namespace DorriTor
                         RootDirectory = Path.Combine(l_registryLocation, "Selteren Server\\");
                     }
                 }
+                l_registryKey.Close();
             }
 
             ConfigurationDirectory  = Path.Combine(RootDirectory, "config\\");
@@ -1188,7 +1189,8 @@ namespace DorriTor
                                         // Attach it to any potential other imports (like xxx@server, vs. xxx@otherserver)
                                         foreach (ImportEvent l_otherAccounts in a_list)
                                         {
-                                            if (l_otherAccounts != l_importEvent && l_otherAccounts.User == l_importEvent.User)
+                                            // The initial user's event carries no User, so no other event shares it.
+                                            if (l_otherAccounts != l_importEvent && l_importEvent.User != null && l_otherAccounts.User == l_importEvent.User)
                                             {
                                                 // Make it the same (so we can update it later)
                                                 l_otherAccounts.User            = l_user;

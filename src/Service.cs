@@ -35,7 +35,7 @@ namespace DorriTor
 		public bool Start()
 		{
 			// Returns true when no matching service exists or it is already running or starting;
-			// false only when starting throws.
+			// false only when starting throws or the service isn't running within 30 seconds.
 			ServiceController l_serviceController = ServiceController.GetServices().FirstOrDefault(i => i.ServiceName.Contains("SelterenServer"));
 			if(l_serviceController != null)
 			{
@@ -44,9 +44,9 @@ namespace DorriTor
 					try
 					{
 						l_serviceController.Start();
-						// Blocks the calling thread with no timeout until the service reports
-						// Running.
-						l_serviceController.WaitForStatus(ServiceControllerStatus.Running);
+						// Blocks the calling thread until the service reports Running. A service
+						// that stops again instead runs out the wait and returns false.
+						l_serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
 					}
 					catch(Exception)
 					{

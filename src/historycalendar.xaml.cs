@@ -36,9 +36,11 @@ namespace DorriTor
 
     private void x_calendar_SelectedDatesChanged(object sender, SelectionChangedEventArgs e)
     {
-      // SelectedDate is read with .Value, so this handler expects a date to be selected whenever
-      // the selection changes.
-      x_messages.CurrentDate = x_calendar.SelectedDate.Value;
+      // A ctrl-click on the selected day clears the selection, and the shown day stays.
+      if (x_calendar.SelectedDate != null)
+      {
+        x_messages.CurrentDate = x_calendar.SelectedDate.Value;
+      }
       
       if (Conversation != null)
       {
@@ -92,9 +94,9 @@ namespace DorriTor
         l_item = new MenuItem();
         l_item.Header = "Export Day...";
 
-        // With no messages shown for the selected day there is nothing to export, so Export Day is
-        // disabled.
-        if (x_messages.x_messages.Items.Count == 0)
+        // With no messages shown for the selected day, or no day selected, there is nothing to
+        // export, so Export Day is disabled.
+        if (x_messages.x_messages.Items.Count == 0 || x_calendar.SelectedDate == null)
           l_item.IsEnabled = false;
 
         l_item.Click += delegate(Object a_sender, RoutedEventArgs a_args)
@@ -111,7 +113,10 @@ namespace DorriTor
           {
             String l_filename = l_save.FileName;
 
-            Conversation.ExportDay(x_calendar.SelectedDate.Value, l_filename);
+            if (!Conversation.ExportDay(x_calendar.SelectedDate.Value, l_filename))
+            {
+              MessageBox.Show("Unable to export the conversation to " + l_filename + ".", "Export Day", MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
           }
         };
 
@@ -142,7 +147,10 @@ namespace DorriTor
           {
             String l_filename = l_save.FileName;
 
-            Conversation.ExportAll(l_filename);
+            if (!Conversation.ExportAll(l_filename))
+            {
+              MessageBox.Show("Unable to export the conversation to " + l_filename + ".", "Export All", MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
           }
         };
 

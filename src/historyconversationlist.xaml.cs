@@ -75,10 +75,10 @@ namespace DorriTor
         return;
       }
 
-      // A history error replaces the loading text and keeps the cover up, so no stale list is
-      // shown.
+      // A history error shows the cover again with its text, so no stale list is shown.
       if (l_user.HistoryError != null)
       {
+        x_loading.Visibility = Visibility.Visible;
         x_loadingText.Text = l_user.HistoryError;
         return;
       }
@@ -283,12 +283,13 @@ namespace DorriTor
                         {
 													// Exports only the conversations now listed, so an
 													// active filter limits the export; each file is
-													// named from account and conversation name.
+													// named from account and conversation name, with
+													// "_" for any character a file name can't hold.
 													foreach (Conversation l_conversation in x_conversationList.Items)
 													{
                             String l_filename = System.IO.Path.Combine(l_folders.SelectedPath,
-                                                                       l_conversation.Account + " - " +
-                                                                       l_conversation.Name + ".txt");
+                                                                       String.Join("_", (l_conversation.Account + " - " +
+                                                                                         l_conversation.Name).Split(System.IO.Path.GetInvalidFileNameChars())) + ".txt");
 
                             // Each conversation missing history is downloaded first, one modal
                             // progress window at a time.
@@ -299,7 +300,10 @@ namespace DorriTor
                               l_progress.ShowDialog();
                             }
 
-														l_conversation.ExportAll(l_filename);
+														if (!l_conversation.ExportAll(l_filename))
+														{
+															MessageBox.Show("Unable to export the conversation to " + l_filename + ".", "Export All", MessageBoxButton.OK, MessageBoxImage.Hand);
+														}
                         }
                         }
                       };

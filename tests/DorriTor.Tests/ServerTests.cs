@@ -120,7 +120,7 @@ namespace DorriTor.Tests
                 LoadWeek(l_week);
             }
             string l_file = m_server.Folder.File("today.txt");
-            l_conversation.ExportDay(m_server.Now, l_file);
+            Assert.True(l_conversation.ExportDay(m_server.Now, l_file));
 
             string[] l_lines = File.ReadAllLines(l_file);
             Assert.Equal(3, l_lines.Length);
@@ -131,6 +131,10 @@ namespace DorriTor.Tests
             // Another day of the same week writes nothing.
             l_conversation.ExportDay(m_server.Now.AddDays(m_server.Now.DayOfWeek == DayOfWeek.Sunday ? -1 : 1), l_file);
             Assert.Empty(File.ReadAllText(l_file));
+
+            // A file that can't be made is reported, not taken for a finished export.
+            Assert.False(l_conversation.ExportDay(m_server.Now, m_server.Folder.File("none/today.txt")));
+            Assert.False(l_conversation.ExportAll(m_server.Folder.File("none/all.txt")));
         }
 
         [Fact]

@@ -54,6 +54,18 @@ namespace DorriTor.Tests
                 Assert.Equal(new List<string> { "a.com KEY-1", "b.com KEY-2" }, l_read.Values("selteren.license_key", ""));
                 Assert.Equal("none", l_read.Value("selteren.database", "none"));
             }
+
+            // A bare file name, with no folder, is written in the working folder.
+            string l_bare = "dorritor-" + Guid.NewGuid().ToString("N") + ".conf";
+            try
+            {
+                new Config(l_bare, "server", null).SetValue("selteren.language", "de", true);
+                Assert.Equal("de", new Config(l_bare, "server", null).Value("selteren.language", ""));
+            }
+            finally
+            {
+                File.Delete(l_bare);
+            }
         }
 
         [Fact]
@@ -68,6 +80,8 @@ namespace DorriTor.Tests
                 Assert.True(l_certificate.Create(l_log, new List<string> { "example.com", "*.example.com", "EXAMPLE.com" }, l_file));
                 Assert.True(Certificate.Validate(l_file, l_log));
                 Assert.Equal("example.com, *.example.com (Self-Signed)", l_certificate.Description);
+                // Signed with SHA-256 and RSA.
+                Assert.Equal("1.2.840.113549.1.1.11", System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificateFromFile(l_file).SignatureAlgorithm.Value);
                 Assert.True(l_certificate.IsWildcardForDomain("Example.com"));
                 Assert.False(l_certificate.IsWildcardForDomain("other.com"));
 
@@ -133,6 +147,37 @@ namespace DorriTor.Tests
                 Assert.Equal("OU=My%20Team,DC=example,DC=com", l_fields[5]);
                 Assert.Equal("OU=My Team,DC=example,DC=com", Directory(l_file, s_aesKey, s_hmacKey).UsersDN);
             }
+        }
+
+        private class PathNames : ActiveDirectory
+        {
+            public PathNames() : base(new Config(""), null, "example.com", s_aesKey, s_hmacKey)
+            {
+            }
+
+            public string Of(Group a_group, params Group[] a_groups)
+            {
+                Dictionary<string, Group> l_cache = new Dictionary<string, Group>();
+                foreach (Group l_group in a_groups)
+                {
+                    l_cache[l_group.DisplayName] = l_group;
+                }
+                return PathNameForGroup(a_group, l_cache);
+            }
+        }
+
+        [Fact]
+        public void GroupPathNamesFollowTheParentsAndEndWhereTheyMeetAgain()
+        {
+            Group l_company = new Group(null) { DisplayName = "Company" };
+            Group l_sales = new Group(null) { DisplayName = "Sales", PendingActiveDirectoryGroup = l_company };
+            Assert.Equal("Company/Sales", new PathNames().Of(l_sales, l_company, l_sales));
+
+            // Two groups that are members of each other.
+            Group l_east = new Group(null) { DisplayName = "East" };
+            Group l_west = new Group(null) { DisplayName = "West", PendingActiveDirectoryGroup = l_east };
+            l_east.PendingActiveDirectoryGroup = l_west;
+            Assert.Equal("West/East", new PathNames().Of(l_east, l_east, l_west));
         }
 
         [Fact]
