@@ -84,16 +84,23 @@ namespace DorriTor
 			// thread.
 			this.Dispatcher.BeginInvoke(new Action(() =>
 			{
-				using (FileStream l_fileStream = new FileStream(File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+				// A file deleted or rotated away can't be opened; the text shown so far stays.
+				try
 				{
-					StreamReader l_file = new StreamReader(l_fileStream);
-					// If the file was truncated below the stored offset, nothing is read until it
-					// grows past it again.
-					l_file.BaseStream.Seek(m_position, SeekOrigin.Begin);
-					x_fileContents.AppendText(l_file.ReadToEnd());
-					m_position = l_file.BaseStream.Position;
+					using (FileStream l_fileStream = new FileStream(File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+					{
+						StreamReader l_file = new StreamReader(l_fileStream);
+						// If the file was truncated below the stored offset, nothing is read until it
+						// grows past it again.
+						l_file.BaseStream.Seek(m_position, SeekOrigin.Begin);
+						x_fileContents.AppendText(l_file.ReadToEnd());
+						m_position = l_file.BaseStream.Position;
 
-					x_fileContents.ScrollToEnd();
+						x_fileContents.ScrollToEnd();
+					}
+				}
+				catch (IOException)
+				{
 				}
 			}));
 		}

@@ -1338,7 +1338,7 @@ namespace DorriTor
 		private void x_wizardDNSSkipButton_Click(object sender, RoutedEventArgs e){
 			String l_domain = x_wizardDomainName.Text.Trim();
 			if (l_domain.Length > 0) {
-				x_wizardSkipButton.Visibility = Visibility.Collapsed;
+				x_wizardDNSSkipButton.Visibility = Visibility.Collapsed;
 				WizardNext(false);
 			}
 		}
@@ -1625,6 +1625,16 @@ namespace DorriTor
 							x_wizardUserDirectoryGroupsDN.Text = x_wizardUserDirectoryUsersDN.Text;
 						}
 					}
+					// A port that isn't a number is refused; when not validating, the directory
+					// keeps its own.
+					int l_serverPort;
+					bool l_serverPortSet = Int32.TryParse(x_wizardUserDirectoryServerPort.Text, out l_serverPort);
+					if (!l_serverPortSet){
+						if (a_validate){
+							x_wizardUserDirectoryServerPort.Focus();
+							return;
+						}
+					}
 					// Settings are written before the preview loads, so the preview runs against
 					// what was entered. Navigation stays locked until UserPreviewLoaded unlocks
 					// it.
@@ -1632,7 +1642,9 @@ namespace DorriTor
 					m_wizardActiveDirectory.Username = x_wizardUserDirectoryAdministrator.Text;
 					m_wizardActiveDirectory.Password = x_wizardUserDirectoryPassword.Password;
 					m_wizardActiveDirectory.Server = x_wizardUserDirectoryServer.Text;
-					m_wizardActiveDirectory.ServerPort = Int32.Parse(x_wizardUserDirectoryServerPort.Text);
+					if (l_serverPortSet){
+						m_wizardActiveDirectory.ServerPort = l_serverPort;
+					}
 					m_wizardActiveDirectory.UsersDN = x_wizardUserDirectoryUsersDN.Text;
 					m_wizardActiveDirectory.GroupsDN = x_wizardUserDirectoryGroupsDN.Text;
 					m_wizardActiveDirectory.ImportsUPN = true;
@@ -1738,13 +1750,13 @@ namespace DorriTor
 				}
 				Firewall.AddRule(m_server.DebugLog);
 				List<ImportEvent> l_importEvents = m_server.AddDomainWithActiveDirectory(x_wizardDomainName.Text.Trim(), x_wizardCompanyName.Text, x_wizardUserPreview.UserList, x_importLog, x_importProgress, m_wizardActiveDirectory.NestedGroups);
-				// A null result means no importable users. In non-validating mode it falls through
-				// to the loop below with null.
+				// A null result means no importable users, and nothing was started, so the step
+				// stays; only validating mode says why.
 				if (l_importEvents == null){
 					if (a_validate){
 						MessageBox.Show(this, "No valid users found in Active Directory under that DN.");
-						return;
 					}
+					return;
 				}
 				l_skip = true;
 
@@ -2605,6 +2617,7 @@ namespace DorriTor
 					// failure is only logged.
 					var l_subkey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Selteren Server");
 					l_subkey.SetValue("ConfigurationDirectory", folderBrowserDialogue.SelectedPath);
+					l_subkey.Close();
 					m_server.UpdateDirectoryInformation();
 					// Move over configuration files from original directory
 					if (l_rootDirectory.ToLower() != m_server.RootDirectory.ToLower()) {

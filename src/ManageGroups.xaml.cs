@@ -103,10 +103,7 @@ namespace DorriTor
 		{
 			if(Server != null && Domain != null)
 			{
-				// This return skips base.OnClosed, so the Closed event is not raised for windows
-				// opened with a domain and server.
 				Server.AddGroupFromActiveDirectoryToDomain(Domain, Domain.Users, this);
-				return;
 			}
 			else if(UserPreview != null)
 			{

@@ -69,6 +69,7 @@ namespace DorriTor
             }
             catch (Exception e)
             {
+                x_loading.Visibility = Visibility.Visible;
                 x_loadingText.Text = e.ToString();
             }
         }

@@ -211,8 +211,9 @@ namespace DorriTor
 						}
 						// This records display names by lower-cased group name, and a later user
 						// overwrites an earlier entry for the same name.
-						foreach (Group l_group in l_active.ActiveDirectoryGroups)
-							l_adGroupDN[l_group.Name.ToLower()] = l_group.DisplayName;
+						if (l_active.ActiveDirectoryGroups != null)
+							foreach (Group l_group in l_active.ActiveDirectoryGroups)
+								l_adGroupDN[l_group.Name.ToLower()] = l_group.DisplayName;
 
 						// Matched users must skip the disable branch below, which is only for
 						// server users missing from the directory.

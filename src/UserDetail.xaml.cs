@@ -384,7 +384,18 @@ namespace DorriTor
                 if ((l_result == true) && (l_result != null))
                 {
                     string FileName = l_ofd.FileName;
-                    BitmapSource l_bi = new BitmapImage(new Uri(FileName));
+                    BitmapSource l_bi;
+                    // A file that isn't an image, which All Files lets through, is refused.
+                    try
+                    {
+                        l_bi = new BitmapImage(new Uri(FileName));
+                    }
+                    catch (Exception)
+                    {
+                        this.x_error.Text = "Unable to read the image.";
+                        this.x_errorBorder.Visibility = Visibility.Visible;
+                        return;
+                    }
                     // Images larger than 96 pixels either way are scaled to 96x96 and re-encoded
                     // as PNG. Smaller files are stored byte for byte in their original format.
                     if ((l_bi.Width > 96) || (l_bi.Height > 96))

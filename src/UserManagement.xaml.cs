@@ -17,6 +17,8 @@ namespace DorriTor
     /// </summary>
     public partial class UserManagement : UserControl
     {
+        private bool m_statusChangedAdded;
+
         public UserManagement()
         {
             // Disabled users start hidden. This is set before InitializeComponent, so any event
@@ -120,10 +122,11 @@ namespace DorriTor
 
         private void UserListUpdate(bool a_initial)
         {
-            if (a_initial)
+            if (a_initial && !m_statusChangedAdded)
             {
-                // The handler is attached only when a_initial is true, so it is added once per
-                // initial call. It runs whenever the list's containers are regenerated.
+                // The handler is attached on the first initial call only, so it is added once. It
+                // runs whenever the list's containers are regenerated.
+                m_statusChangedAdded = true;
                 this.x_userList.ItemContainerGenerator.StatusChanged += delegate(object a_sender, EventArgs a_event)
                 {
                     if (this.x_userList.ItemContainerGenerator.Status == GeneratorStatus.ContainersGenerated)
@@ -792,8 +795,8 @@ namespace DorriTor
             mListBoxItem.Background = Brushes.Transparent;
 
             // The drop data is first compared with usernames. Only when no user matches is it
-            // parsed as a group ID, so a username that looks like a number still takes the user
-            // path.
+            // compared with group IDs, so a username that looks like a number still takes the
+            // user path.
             string mDropData = e.Data.GetData(DataFormats.StringFormat) as string;
 
             foreach (User mUser in this.Domain.Users)
@@ -827,12 +830,18 @@ namespace DorriTor
 
             foreach (Group mGroup in this.Domain.Groups)
             {
-                if (mGroup.ID == Convert.ToInt32(mDropData))
+                if (Convert.ToString(mGroup.ID) == mDropData)
                 {
                     mGroupDropped = mGroup;
 
                     break;
                 }
+            }
+
+            // Dropped data that is neither a username nor a group ID changes nothing.
+            if (mGroupDropped == null)
+            {
+                return;
             }
 
             // This blocks moving a group under one of its own descendants, which would create a

@@ -71,9 +71,11 @@ namespace DorriTor
 
 					bool l_imppOK = RequestDNS("_impp._tcp." + m_domain, m_imppServers);
 					bool l_imppMediaOK = RequestDNS("_impp-media._tcp." + m_domain, m_imppMediaServers);
-					// The HTTPS records go into the same list as _impp, so the address check below
+					// The HTTPS records are added to the _impp list, so the address check below
 					// covers servers from both.
-					bool l_imppHTTPSOK = RequestDNS("_impp-https._tcp." + m_domain, m_imppServers);
+					List<PodServer> l_imppHTTPSServers = new List<PodServer>();
+					bool l_imppHTTPSOK = RequestDNS("_impp-https._tcp." + m_domain, l_imppHTTPSServers);
+					m_imppServers.AddRange(l_imppHTTPSServers);
 
 					Validating = false;
 
@@ -128,7 +130,13 @@ namespace DorriTor
 				worker.RunWorkerCompleted += (object s, RunWorkerCompletedEventArgs args) =>
 				{
 					// Runs on the UI thread, after the rows that RequestDNS queued, so each row
-					// can show the address check's result; handlers may touch controls.
+					// can show the address check's result; handlers may touch controls. A lookup
+					// that threw ends the check with its message.
+					if (args.Error != null)
+					{
+						Validating = false;
+						ErrorMessage = args.Error.Message;
+					}
 					foreach (PodServer l_server in x_serverList.Items)
 					{
 						l_server.Status = l_server.IPAddresses.Length > 0 ? "Validated." : "No DNS records.";
