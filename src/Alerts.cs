@@ -23,13 +23,11 @@ namespace DorriTor
             String os = "Windows";
             String client = "SelterenServer";
             String version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            // This URL is a local variable that hides the URL property; the property is only set
-            // from the downloaded alert.
-            String URL = "https://www.vendor.example/alerts/alerts.php?version=" + version + "&platform=" + os + "&client=" + client + "&lang=" + a_language;
-            using(WebClient client1 = new WebClient())
+            String requestUrl = "https://www.vendor.example/alerts/alerts.php?version=" + version + "&platform=" + os + "&client=" + client + "&lang=" + a_language;
+            using(WebClient webClient = new WebClient())
             {
-                client1.DownloadDataCompleted += DownloadDataCompleted;
-                client1.DownloadDataAsync(new Uri(URL));
+                webClient.DownloadDataCompleted += DownloadDataCompleted;
+                webClient.DownloadDataAsync(new Uri(requestUrl));
             }
         }
 

@@ -105,9 +105,9 @@ namespace DorriTor
 		{
 			try
 			{
-				string l_json = System.Text.Encoding.UTF8.GetString(e.Result);
+				string l_responseString = System.Text.Encoding.UTF8.GetString(e.Result);
 				System.Xml.XmlDocument l_xml = new System.Xml.XmlDocument();
-				l_xml.LoadXml(l_json);
+				l_xml.LoadXml(l_responseString);
 
 				System.Xml.XmlNodeList l_elements = l_xml.SelectNodes("/response/group");
 				foreach (System.Xml.XmlNode l_node in l_elements)
@@ -137,16 +137,16 @@ namespace DorriTor
 		{
 			try
 			{
-				string l_json = System.Text.Encoding.UTF8.GetString(e.Result);
+				string l_responseString = System.Text.Encoding.UTF8.GetString(e.Result);
 				System.Xml.XmlDocument l_xml = new System.Xml.XmlDocument();
-				l_xml.LoadXml(l_json);
+				l_xml.LoadXml(l_responseString);
 
 				System.Xml.XmlNodeList l_elements = l_xml.SelectNodes("/response/policy");
 				foreach (System.Xml.XmlNode l_node in l_elements)
 				{
 					int			l_id = System.Convert.ToInt32(l_node.Attributes["id"].Value);
-					string		l_name = (l_node.SelectSingleNode("name")).InnerText; ;
-					string		l_data = (l_node.SelectSingleNode("data")).InnerText; ;
+					string		l_name = (l_node.SelectSingleNode("name")).InnerText;
+					string		l_data = (l_node.SelectSingleNode("data")).InnerText;
 					string		l_decodedData = (new UTF8Encoding()).GetString(System.Convert.FromBase64String(l_data));
 
 					Policy		l_newPolicy = new Policy(DebugLog) { ID = l_id, Name = l_name, Data = l_decodedData, DomainName = DomainName, WriteChanges = true };
@@ -247,9 +247,9 @@ namespace DorriTor
 		{
 			try
 			{
-				string l_json = System.Text.Encoding.UTF8.GetString(e.Result);
+				string l_responseString = System.Text.Encoding.UTF8.GetString(e.Result);
 				System.Xml.XmlDocument l_xml = new System.Xml.XmlDocument();
-				l_xml.LoadXml(l_json);
+				l_xml.LoadXml(l_responseString);
 
 				System.Xml.XmlNodeList l_elements = l_xml.SelectNodes("/response/user");
 				foreach (System.Xml.XmlNode l_node in l_elements)
@@ -348,9 +348,9 @@ namespace DorriTor
 				{
 					try
 					{
-						string						l_json = System.Text.Encoding.UTF8.GetString(e.Result);
+						string						l_responseString = System.Text.Encoding.UTF8.GetString(e.Result);
 						System.Xml.XmlDocument		l_xml = new System.Xml.XmlDocument();
-						l_xml.LoadXml(l_json);
+						l_xml.LoadXml(l_responseString);
 
 						System.Xml.XmlNode			l_userNode = (l_xml.SelectSingleNode("/response/user"));
 						if (l_userNode != null)
@@ -456,14 +456,14 @@ namespace DorriTor
 				{
 					try
 					{
-						string						l_json = System.Text.Encoding.UTF8.GetString(e.Result);
+						string						l_responseString = System.Text.Encoding.UTF8.GetString(e.Result);
 						System.Xml.XmlDocument		l_xml = new System.Xml.XmlDocument();
-						l_xml.LoadXml(l_json);
+						l_xml.LoadXml(l_responseString);
 
-						System.Xml.XmlNode			l_group = (l_xml.SelectSingleNode("/response/policy"));
-						if (l_group != null)
+						System.Xml.XmlNode			l_policyNode = (l_xml.SelectSingleNode("/response/policy"));
+						if (l_policyNode != null)
 						{
-							int					l_id = System.Convert.ToInt32(l_group.Attributes["id"].Value);
+							int					l_id = System.Convert.ToInt32(l_policyNode.Attributes["id"].Value);
 
 							Policies.Add(a_policy);
 
@@ -500,7 +500,7 @@ namespace DorriTor
 				{
 					try
 					{
-						string						l_json = System.Text.Encoding.UTF8.GetString(e.Result);
+						string						l_responseString = System.Text.Encoding.UTF8.GetString(e.Result);
 
 						Policies.Remove(a_policy);
 						UsersAndPoliciesAndGroupsUpdated();
@@ -535,9 +535,9 @@ namespace DorriTor
 				{
 					try
 					{
-						string						l_json = System.Text.Encoding.UTF8.GetString(e.Result);
+						string						l_responseString = System.Text.Encoding.UTF8.GetString(e.Result);
 						System.Xml.XmlDocument		l_xml = new System.Xml.XmlDocument();
-						l_xml.LoadXml(l_json);
+						l_xml.LoadXml(l_responseString);
 
 						System.Xml.XmlNode			l_group = (l_xml.SelectSingleNode("/response/group"));
 						if (l_group != null)
@@ -596,7 +596,7 @@ namespace DorriTor
 				{
 					try
 					{
-						string						l_json = System.Text.Encoding.UTF8.GetString(e.Result);
+						string						l_responseString = System.Text.Encoding.UTF8.GetString(e.Result);
 
 						Groups.Remove(a_group);
 						UsersAndPoliciesAndGroupsUpdated();

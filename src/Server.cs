@@ -71,7 +71,7 @@ namespace DorriTor
                 string l_backupConfigDir        = Path.Combine(a_rootDirectory, "config\\backups\\");
                 string l_pluginsDir             = Path.Combine(a_rootDirectory, "config\\plugins\\");
                 string l_ldapConfig             = Path.Combine(a_rootDirectory, "config\\plugins\\ldap\\");
-                string l_commentConfig          = Path.Combine(a_rootDirectory, "config\\plugins\\sqlite\\");
+                string l_sqliteDirectory        = Path.Combine(a_rootDirectory, "config\\plugins\\sqlite\\");
                 string l_s3Config               = Path.Combine(a_rootDirectory, "config\\plugins\\s3\\");
                 string l_octopusDirectory       = Path.Combine(a_rootDirectory, "config\\plugins\\octopus\\");
                 string l_glacierDirectory       = Path.Combine(a_rootDirectory, "config\\plugins\\glacier\\");
@@ -91,7 +91,7 @@ namespace DorriTor
                 Directory.Delete(l_ldapConfig, false);
                 Directory.Delete(l_octopusDirectory, false);
                 Directory.Delete(l_s3Config, false);
-                Directory.Delete(l_commentConfig, false);
+                Directory.Delete(l_sqliteDirectory, false);
                 Directory.Delete(l_pluginsDir, false);
 
                 // Used directories here, but transferred.
@@ -289,10 +289,10 @@ namespace DorriTor
             }
             // This is the same path the constructor loads into Certificate, so the new file
             // replaces the active certificate.
-            string l_generatedFilename = ConfigurationDirectory + "tls\\tls.pem";
+            string l_targetFilename = ConfigurationDirectory + "tls\\tls.pem";
 
             // Check to see if the user is clever and is doing a rewrite
-            if (a_certificate.Equals(l_generatedFilename))
+            if (a_certificate.Equals(l_targetFilename))
             {
                 return true;
             }
@@ -300,7 +300,7 @@ namespace DorriTor
             // Copy the certificate verbatim
             try
             {
-                File.Copy(a_certificate, l_generatedFilename, true);
+                File.Copy(a_certificate, l_targetFilename, true);
             }
             catch (Exception e)
             {
@@ -314,7 +314,7 @@ namespace DorriTor
 
             // Generate description
             Certificate = new Certificate();
-            Certificate.File = l_generatedFilename;
+            Certificate.File = l_targetFilename;
             Certificate.DescriptionUpdate(DebugLog);
 
             // Successful all-around!
@@ -481,7 +481,7 @@ namespace DorriTor
                 {
                     string l_name           = l_xmlDomain.Attributes["name"].Value;
                     string l_company        = l_xmlDomain.SelectSingleNode("company").InnerText;
-                    string l_flags          = l_xmlDomain.SelectSingleNode("policy").InnerText;
+                    string l_policy         = l_xmlDomain.SelectSingleNode("policy").InnerText;
                     string l_createdAt      = l_xmlDomain.SelectSingleNode("createdAt").InnerText;
                     // createdAt is Unix seconds in UTC. A value of 86400 gives 1970-01-02 00:00.
                     // Convert.ToInt32 limits it to 2147483647 and throws on anything larger.
@@ -489,7 +489,7 @@ namespace DorriTor
                     int l_unixTimestamp     = Convert.ToInt32(l_createdAt);
                     l_date                  = l_date.AddSeconds(l_unixTimestamp); 
 
-                    Domain l_domain         = new Domain(this, l_name, l_company, Convert.ToInt32(l_flags), l_date, LDAPConfig, AESKey, HMACKey);
+                    Domain l_domain         = new Domain(this, l_name, l_company, Convert.ToInt32(l_policy), l_date, LDAPConfig, AESKey, HMACKey);
 
                     Domains.Add(l_domain);
                 }
@@ -875,7 +875,7 @@ namespace DorriTor
                 l_userList.Add(l_user);
             }
 
-            // Make sure there's some domains left to add
+            // Make sure there's some users left to add
             if (l_userList.Count == 0)
             {
                 return null;
@@ -1121,7 +1121,7 @@ namespace DorriTor
                             // 4 becomes 5.
                             if (l_importEvent.AddFlags && l_importEvent.User.Deleted)
                             {
-                                l_data  = l_data + "&flags=" + (l_importEvent.User.Flags | 1);
+                                l_data  = l_data + "&flags=" + (l_importEvent.User.Flags | User.FlagDeleted);
                             }
 
                             // Log it
@@ -1187,13 +1187,13 @@ namespace DorriTor
                                         User l_user = CurrentDomain.AddUserFromXML(l_xmlUser);
 
                                         // Attach it to any potential other imports (like xxx@server, vs. xxx@otherserver)
-                                        foreach (ImportEvent l_otherAccounts in a_list)
+                                        foreach (ImportEvent l_otherEvent in a_list)
                                         {
                                             // The initial user's event carries no User, so no other event shares it.
-                                            if (l_otherAccounts != l_importEvent && l_importEvent.User != null && l_otherAccounts.User == l_importEvent.User)
+                                            if (l_otherEvent != l_importEvent && l_importEvent.User != null && l_otherEvent.User == l_importEvent.User)
                                             {
                                                 // Make it the same (so we can update it later)
-                                                l_otherAccounts.User            = l_user;
+                                                l_otherEvent.User               = l_user;
 
                                                 // Update Flags
                                                 if (l_importEvent.User.Deleted)
@@ -1201,10 +1201,10 @@ namespace DorriTor
                                                     // WriteChanges is cleared while Deleted is copied
                                                     // and then restored to its prior value. The same is
                                                     // done below for flags, group and policy.
-                                                    bool l_priorWriteChanges    = l_otherAccounts.User.WriteChanges;
-                                                    l_otherAccounts.User.WriteChanges = false;
-                                                    l_otherAccounts.User.Deleted = true;
-                                                    l_otherAccounts.User.WriteChanges = l_priorWriteChanges;
+                                                    bool l_priorWriteChanges    = l_otherEvent.User.WriteChanges;
+                                                    l_otherEvent.User.WriteChanges = false;
+                                                    l_otherEvent.User.Deleted = true;
+                                                    l_otherEvent.User.WriteChanges = l_priorWriteChanges;
                                                 }
                                             }
                                         }
