@@ -893,9 +893,9 @@ namespace DorriTor
 
 		private void x_domainValidateDNS_Click(object sender, RoutedEventArgs e)
         {
-			DNSValidateWindow l_wizard = new DNSValidateWindow(m_server.CurrentDomain.DomainName);
-			l_wizard.Owner = this;
-			l_wizard.ShowDialog();
+			DNSValidateWindow l_window = new DNSValidateWindow(m_server.CurrentDomain.DomainName);
+			l_window.Owner = this;
+			l_window.ShowDialog();
 		}
 
 		private void x_mediaS3AccessKeyEdit_LostKeyboardFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e){
@@ -1245,7 +1245,7 @@ namespace DorriTor
 					}
 					// The sort key comes from the column's DisplayMemberBinding, so a sortable
 					// column must use a simple path binding.
-					String l_sortHeader = ((l_column.DisplayMemberBinding as Binding).Path as PropertyPath).Path;
+					String l_sortHeader = (l_column.DisplayMemberBinding as Binding).Path.Path;
 					ListViewSort(a_listView, l_sortHeader, l_sortDirection);
 				}
 				else{
@@ -1984,9 +1984,9 @@ namespace DorriTor
 		}
 
 		private void					UpdateHistoryUserList(){
-			bool l_inactive = false;
-			bool l_changed = true;
-			List<User> l_activeUsers = new List<User>();
+			bool l_someHidden = false;
+			bool l_allListed = true;
+			List<User> l_shownUsers = new List<User>();
 			foreach (User l_user in m_server.CurrentDomain.Users){
 				bool l_show = false;
 				// With an empty filter, deleted users are hidden when user management hides
@@ -2005,24 +2005,24 @@ namespace DorriTor
 				}
 				// If found, add to temporary list
 				if (l_show){
-					l_activeUsers.Add(l_user);
+					l_shownUsers.Add(l_user);
 					if (!x_historyUserList.Items.Contains(l_user)){
-						// l_changed turns false when a matching user is missing from the list. The
+						// l_allListed turns false when a matching user is missing from the list. The
 						// list is rebuilt on that, or on a count difference, so selection is not
 						// reset on every keystroke.
-						l_changed = false;
+						l_allListed = false;
 					}
 				}
 				// Otherwise note we have hidden users
 				else {
-					l_inactive = true;
+					l_someHidden = true;
 				}
 			}
-			if (x_historyUserList.Items.Count != l_activeUsers.Count || !l_changed){
+			if (x_historyUserList.Items.Count != l_shownUsers.Count || !l_allListed){
 				// Clear the list box
 				x_historyUserList.Items.Clear();
 				// Add all the found items
-				foreach (User l_user in l_activeUsers) {
+				foreach (User l_user in l_shownUsers) {
 					x_historyUserList.Items.Add(l_user);
 				}
 				x_historyUserList.Items.SortDescriptions.Clear();
@@ -2030,7 +2030,7 @@ namespace DorriTor
 			}
 
 			x_historyUserListEmpty.Visibility = Visibility.Hidden;
-			if (l_inactive) {
+			if (l_someHidden) {
 				x_historyUserListFilterBar.Visibility = Visibility.Visible;
 			}
 			else {
@@ -2125,7 +2125,7 @@ namespace DorriTor
 			}
 		}
 
-		// History Context Menu
+		// Log and policy context menus
 		private void				MenuItem_Click(object a_sender, EventArgs a_event){
 			MenuItem l_menuItem = a_sender as MenuItem;
 			if (l_menuItem.DataContext is Log) {
@@ -2228,7 +2228,7 @@ namespace DorriTor
 			}
 		}
 
-		// Log Context Menu
+		// Log row double-click
 		private void x_logList_MouseDoubleClick(object a_sender, MouseButtonEventArgs a_event){
 			DependencyObject l_item = (DependencyObject)a_event.OriginalSource;
 			while (l_item != null && l_item != a_sender && l_item.GetType() != typeof(ListView))
@@ -2301,7 +2301,7 @@ namespace DorriTor
 			// Description and File reflect the generated file once it completes.
 			String l_configurationRoot = m_server.ConfigurationDirectory + "tls\\";
 
-			DirectoryInfo di = Directory.CreateDirectory(l_configurationRoot);
+			Directory.CreateDirectory(l_configurationRoot);
 			m_server.Certificate = new Certificate();
 			x_wizardTLSGenerate.IsEnabled = false;
 			x_wizardTLSBrowse.IsEnabled = false;
@@ -2500,14 +2500,14 @@ namespace DorriTor
 					return false;
 				}
 			}
-			bool l_iggyProtected = false;
+			bool l_subdomain = false;
 			// A domain with two or more dots is treated as a subdomain and needs explicit
 			// confirmation. The TLD check is then skipped.
 			int l_dotIndex = l_domain.IndexOf('.');
 			if (l_dotIndex != -1){
 				int l_dotIndex2 = l_domain.IndexOf('.', l_dotIndex+1);
 				if (l_dotIndex2 != -1){
-					l_iggyProtected = true;
+					l_subdomain = true;
 					String l_message = "IM domains must use standard top-level domains.  We recommend you use the same IM domain as you use for your email domain.\r\n\r\nAre your email addresses name@" + l_domain + "?";
 					if (MessageBox.Show(this, l_message, "Confirm IM Domain", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No) {
 						x_wizardDNSValidate.Visibility = Visibility.Collapsed;
@@ -2515,7 +2515,7 @@ namespace DorriTor
 					}
 				}
 			}
-			if (!l_iggyProtected){
+			if (!l_subdomain){
 				int l_tldIndex = l_domain.LastIndexOf('.');
 				if (l_tldIndex != -1){
 					Dictionary<String, bool> l_tlds = DNS.TLDList;
