@@ -10,7 +10,7 @@ using System.Windows.Documents;
 namespace DorriTor
 {
     /// <summary>
-    /// Group row for a directory-linked group. Name, DisplayName, Policy and Parent are only sent
+    /// One group of a domain. Name, DisplayName, Policy and Parent are only sent
     /// to the local server when WriteChanges is set, so loading a group should set the fields
     /// before turning WriteChanges on.
     /// </summary>
@@ -119,7 +119,7 @@ namespace DorriTor
             set
             {
                 // A value equal to the current one is skipped, so setting it again sends no
-                // request. The comparison throws if value is null.
+                // request.
                 if (!m_name.Equals(value))
                 {
                     m_name = value;
@@ -154,7 +154,8 @@ namespace DorriTor
             {
                 return m_error;
             }
-            // Errored fires only on a change to true. Clearing the flag raises nothing.
+            // Errored is raised each time true is assigned, including repeats.
+            // Clearing the flag raises nothing.
             set
             {
                 m_error = value;

@@ -66,7 +66,7 @@ namespace DorriTor
 				x_cnGrid.Visibility = Visibility.Visible;
 				x_cnEdit.Text = Group.Name;
 
-				// don't allow editing the name of this AD managed domain
+				// don't allow editing the group name in an AD managed domain
 				x_nameEdit.IsEnabled = false;
 
 				// support text

@@ -142,8 +142,8 @@ namespace DorriTor
             {
                 return m_error;
             }
-            // Errored is raised only when the flag becomes true. Clearing the error raises
-            // nothing.
+            // Errored is raised each time true is assigned, including repeats.
+            // Clearing the flag raises nothing.
             set
             {
                 m_error = value;

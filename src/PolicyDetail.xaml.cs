@@ -392,8 +392,8 @@ namespace DorriTor
                 column_total_width -= 17;
             }
 
-            int column_width_total = 0;
-            int column_width = (int)(column_total_width / 3);
+            int column_width_assigned = 0;
+            int column_width = column_total_width / 3;
 
             GridView gridView = x_userList.View as GridView;
 
@@ -403,12 +403,12 @@ namespace DorriTor
                 // object.
                 if (column == gridView.Columns.Last())
                 {
-                    column.Width = (column_total_width - column_width_total);
+                    column.Width = (column_total_width - column_width_assigned);
                     continue;
                 }
 
                 column.Width = column_width;
-                column_width_total += column_width;
+                column_width_assigned += column_width;
             }
         }
 

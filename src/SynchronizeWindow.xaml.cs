@@ -104,18 +104,18 @@ namespace DorriTor
 			if (l_scrollViewer != null && l_scrollViewer.ComputedVerticalScrollBarVisibility == Visibility.Visible)
 				l_width -= 17;
 
-			int l_remaining = 0;
-			int l_unknownSize = (l_width * 2) / 3;
-			GridView l_list = (GridView)x_importLog.View;
+			int l_totalWidth = 0;
+			int l_columnWidth = (l_width * 2) / 3;
+			GridView l_view = (GridView)x_importLog.View;
 
-			foreach (GridViewColumn l_column in l_list.Columns)
+			foreach (GridViewColumn l_column in l_view.Columns)
 			{
-				if (l_column == l_list.Columns.Last())
-					l_column.Width = l_width - l_remaining;
+				if (l_column == l_view.Columns.Last())
+					l_column.Width = l_width - l_totalWidth;
 				else
 				{
-					l_column.Width = l_unknownSize;
-					l_remaining += l_unknownSize;
+					l_column.Width = l_columnWidth;
+					l_totalWidth += l_columnWidth;
 				}
 			}
 		}
@@ -127,7 +127,7 @@ namespace DorriTor
 		private void UpdateTaskList(List<User> a_list)
 		{
 			Dictionary<Group, bool> l_pendingGroups = new Dictionary<Group, bool>();
-			Dictionary<string, string> l_adGroupDN = new Dictionary<string, string>();
+			Dictionary<string, string> l_adGroupDisplayNames = new Dictionary<string, string>();
 
 			// Remove disabled users that are currently enabled, update group membership for users, and save list of group display names.
 			foreach (User l_local in Domain.Users)
@@ -156,9 +156,9 @@ namespace DorriTor
 						{
 							string l_importUrl = "https://127.0.0.1/users/";
 							string l_importMethod = "PUT";
-							// Setting bit 1 on top of the existing flags disables the account
+							// Setting FlagDeleted on top of the existing flags disables the account
 							// while keeping every other flag bit. For example, flags 4 becomes 5.
-							string	l_importData = "im=" + Uri.EscapeDataString(l_local.Username) + "&flags=" + (l_local.Flags | 1);
+							string	l_importData = "im=" + Uri.EscapeDataString(l_local.Username) + "&flags=" + (l_local.Flags | User.FlagDeleted);
 
 							ImportList.Add(new ImportEvent { Event = "Disable User - " + l_local.Username, User = l_local, URL = l_importUrl, Method = l_importMethod, Data = l_importData });
 						}
@@ -213,7 +213,7 @@ namespace DorriTor
 						// overwrites an earlier entry for the same name.
 						if (l_active.ActiveDirectoryGroups != null)
 							foreach (Group l_group in l_active.ActiveDirectoryGroups)
-								l_adGroupDN[l_group.Name.ToLower()] = l_group.DisplayName;
+								l_adGroupDisplayNames[l_group.Name.ToLower()] = l_group.DisplayName;
 
 						// Matched users must skip the disable branch below, which is only for
 						// server users missing from the directory.
@@ -223,7 +223,7 @@ namespace DorriTor
 					{
 						string l_importUrl = "https://127.0.0.1/users/";
 						string l_importMethod = "PUT";
-						string l_importData = "im=" + Uri.EscapeDataString(l_local.Username) + "&flags=" + (l_local.Flags | 1);
+						string l_importData = "im=" + Uri.EscapeDataString(l_local.Username) + "&flags=" + (l_local.Flags | User.FlagDeleted);
 
 						ImportList.Add(new ImportEvent { Event = "Disable User - " + l_local.Username, User = l_local, URL = l_importUrl, Method = l_importMethod, Data = l_importData });
 					}
@@ -330,8 +330,8 @@ namespace DorriTor
 			}
 
 			// The callback runs once processing ends. The domain is refreshed even after errors,
-			// but on errors the Import button stays hidden-disabled and does not become Close, so
-			// the dialog still reads as unfinished.
+			// but on errors the Import button stays disabled and Cancel is not relabelled Close,
+			// so the dialog still reads as unfinished.
 			Server.ProcessList(ImportList, x_importLog, x_importProgress, delegate(bool a_error)
 			{
 				Domain.UsersAndPoliciesAndGroupsUpdated();

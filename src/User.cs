@@ -420,7 +420,7 @@ namespace DorriTor
 
         public bool PasswordExpired
         {
-            get { return (Flags & User.FlagPasswordExpired) == 2; }
+            get { return (Flags & User.FlagPasswordExpired) == User.FlagPasswordExpired; }
             set
             {
                 if (value) Flags |= User.FlagPasswordExpired; else Flags &= ~User.FlagPasswordExpired;
@@ -428,7 +428,7 @@ namespace DorriTor
         }
         public bool Deleted
         {
-            get { return (Flags & User.FlagDeleted) == 1; }
+            get { return (Flags & User.FlagDeleted) == User.FlagDeleted; }
             set
             {
                 if (value) Flags |= User.FlagDeleted; else Flags &= ~User.FlagDeleted;
@@ -481,10 +481,10 @@ namespace DorriTor
                 // WriteChanges is switched off while the downloaded bytes are assigned, so the
                 // avatar just fetched is not hashed and uploaded back. The previous value is
                 // restored afterwards.
-                bool tmp = WriteChanges;
+                bool previousWriteChanges = WriteChanges;
                 WriteChanges = false;
                 Image = result;
-                WriteChanges = tmp;
+                WriteChanges = previousWriteChanges;
                 if (ImageUpdated != null) ImageUpdated(this, null);
                 DebugLog.Add(DorriTor.DebugLog.Normal, "User Image Request Success: " + Image.Length + " bytes.");
             }
@@ -502,12 +502,11 @@ namespace DorriTor
             if (a_username.Length > usernameMax) return false;
             if (a_username.Length == 0) return false;
 
-            string myString = a_username;
             // Non-ASCII characters do not survive the ASCII round trip, so any such name fails
             // here. After this check, IsLetter and IsDigit below only match ASCII letters and
             // digits.
-            string tmpString = Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(myString));
-            if (!tmpString.Equals(myString)) return false;
+            string asciiString = Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(a_username));
+            if (!asciiString.Equals(a_username)) return false;
 
 
 

@@ -147,10 +147,10 @@ namespace DorriTor
                                 this.x_groupCombo.Items.Add(l_cbi);
                             }
                         }
-                        ComboBoxItem l_cbi2 = new ComboBoxItem();
-                        l_cbi2.Content = "Load more...";
-                        l_cbi2.DataContext = null;
-                        this.x_groupCombo.Items.Add(l_cbi2);
+                        ComboBoxItem l_loadMore = new ComboBoxItem();
+                        l_loadMore.Content = "Load more...";
+                        l_loadMore.DataContext = null;
+                        this.x_groupCombo.Items.Add(l_loadMore);
                     }
                 }
                 else
@@ -383,12 +383,12 @@ namespace DorriTor
                 Nullable<bool> l_result = l_ofd.ShowDialog();
                 if ((l_result == true) && (l_result != null))
                 {
-                    string FileName = l_ofd.FileName;
+                    string l_fileName = l_ofd.FileName;
                     BitmapSource l_bi;
                     // A file that isn't an image, which All Files lets through, is refused.
                     try
                     {
-                        l_bi = new BitmapImage(new Uri(FileName));
+                        l_bi = new BitmapImage(new Uri(l_fileName));
                     }
                     catch (Exception)
                     {
@@ -400,7 +400,7 @@ namespace DorriTor
                     // as PNG. Smaller files are stored byte for byte in their original format.
                     if ((l_bi.Width > 96) || (l_bi.Height > 96))
                     {
-                        l_bi = Utilities.ResizeImage(l_bi, 96, 96) as BitmapSource;
+                        l_bi = Utilities.ResizeImage(l_bi, 96, 96);
                         MemoryStream l_stream = new MemoryStream();
                         PngBitmapEncoder enc = new PngBitmapEncoder();
                         enc.Frames.Add(BitmapFrame.Create(l_bi));
@@ -411,7 +411,7 @@ namespace DorriTor
                     }
                     else
                     {
-                        this.User.Image = File.ReadAllBytes(FileName);
+                        this.User.Image = File.ReadAllBytes(l_fileName);
                     }
 
                     this.x_avatarImage.ImageSource = l_bi;

@@ -394,7 +394,7 @@ namespace DorriTor
             return mCount;
         }
 
-        private void GroupUpdate(ListBoxItem a_item, Group a_group, Group a_selected, string a_tabs)
+        private void GroupUpdate(ListBoxItem a_item, Group a_group, Group a_selected, string a_indent)
         {
             // The label count covers only direct members and follows HideDisabled. The other two
             // counts include the whole subtree: one counts all users and one counts only enabled
@@ -411,7 +411,7 @@ namespace DorriTor
             }
 
             ListBoxItem mItem = new ListBoxItem();
-            mItem.Content         = a_tabs + a_group.DisplayName + " (" + mDirectCount + ")";
+            mItem.Content         = a_indent + a_group.DisplayName + " (" + mDirectCount + ")";
             mItem.DragEnter      += ListBoxItem_DragEnter;
             mItem.DragLeave      += ListBoxItem_DragLeave;
             mItem.Drop           += ListBoxItem_Drop;
@@ -515,7 +515,7 @@ namespace DorriTor
             {
                 if ((a_group == null && mGroup.Parent == 0) || (mGroup.Parent == a_group.ID))
                 {
-                    this.GroupUpdate(mItem, mGroup, a_selected, a_tabs + "  ");
+                    this.GroupUpdate(mItem, mGroup, a_selected, a_indent + "  ");
                 }
             }
         }
@@ -704,7 +704,7 @@ namespace DorriTor
                 return;
             }
 
-            int mColumnWidth = 0;
+            int mUsedWidth = 0;
 
             ScrollViewer mScrollViewer = Utilities.GetVisualChild<ScrollViewer>(this.x_userList);
 
@@ -729,12 +729,12 @@ namespace DorriTor
             {
                 if (mColumn == mGridView.Columns.Last())
                 {
-                    mColumn.Width = mWidth - mColumnWidth;
+                    mColumn.Width = mWidth - mUsedWidth;
                 }
                 else
                 {
                     mColumn.Width = mColumnCellWidth;
-                    mColumnWidth += mColumnCellWidth;
+                    mUsedWidth += mColumnCellWidth;
                 }
             }
         }
@@ -1138,7 +1138,7 @@ namespace DorriTor
             this.x_userListFilter.Focus();
         }
 
-        private void x_userDirectorySynchronize_Click(object sender, RoutedEventArgs e)
+        private void DirectorySynchronize_Click(object sender, RoutedEventArgs e)
         {
             SynchronizeWindow mSync = new SynchronizeWindow(this.Server, this.Domain);
             mSync.Owner = Window.GetWindow(this);
@@ -1190,7 +1190,7 @@ namespace DorriTor
             {
                 mMenuItem = new MenuItem();
                 mMenuItem.Header = "Import from Active Directory...";
-                mMenuItem.Click += this.x_userDirectorySynchronize_Click;
+                mMenuItem.Click += this.DirectorySynchronize_Click;
 
                 mContextMenu.Items.Add(mMenuItem);
 

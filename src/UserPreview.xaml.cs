@@ -224,8 +224,7 @@ namespace DorriTor
 					}
 				}
 
-				// ActiveUsers counts only users who pass the hidden-user check, whether or not
-				// they match the filter.
+				// ActiveUsers counts enabled users, whether or not they match the filter.
 				if (!l_user.Deleted)
 					ActiveUsers++;
 			}
@@ -256,16 +255,16 @@ namespace DorriTor
 
 					TreeViewItem l_item = new TreeViewItem ();
 					l_item.DataContext = l_user;
-					TextBlock l_expander = new TextBlock();
-					TextBlock l_username = new TextBlock ();
-					l_username.Inlines.Add (l_user.ToString ());
-					l_expander.Inlines.Add (l_username);
+					TextBlock l_header = new TextBlock();
+					TextBlock l_displayName = new TextBlock ();
+					l_displayName.Inlines.Add (l_user.ToString ());
+					l_header.Inlines.Add (l_displayName);
 
 					if (l_user.Deleted)
 					{
-						l_username.Foreground = Brushes.Gray;
-						l_username.FontStyle = FontStyles.Italic;
-						l_username.IsEnabled = false;
+						l_displayName.Foreground = Brushes.Gray;
+						l_displayName.FontStyle = FontStyles.Italic;
+						l_displayName.IsEnabled = false;
 					}
 
 					if (l_user.ToString() != l_user.Username)
@@ -273,9 +272,9 @@ namespace DorriTor
 						TextBlock l_usernameSubDisplay = new TextBlock ();
 						l_usernameSubDisplay.Opacity = 0.5;
 						l_usernameSubDisplay.Inlines.Add ("  " + l_user.Username);
-						l_expander.Inlines.Add (l_usernameSubDisplay);
+						l_header.Inlines.Add (l_usernameSubDisplay);
 					}
-					l_item.Header = l_expander;
+					l_item.Header = l_header;
 					l_groupHeader.Items.Add (l_item);
 				}
 			}
@@ -349,7 +348,7 @@ namespace DorriTor
 			// 17 pixels are kept back for the vertical scrollbar when it is showing.
 			l_width -= (l_scrollViewer != null && l_scrollViewer.ComputedVerticalScrollBarVisibility == System.Windows.Visibility.Visible ? 17 : 0);
 			int l_totalWidth = 0;
-			int l_firstWidth = (int)((double)l_width / 4.0);
+			int l_firstWidth = (int)(l_width / 4.0);
 			int l_counter = 0;
 
 			GridView l_view = (GridView)x_userList.View;
@@ -390,11 +389,11 @@ namespace DorriTor
 
 		private void x_userList_ColumnClick(object sender, RoutedEventArgs e)
 		{
-			GridViewColumnHeader a_source = e.OriginalSource as GridViewColumnHeader;
-			if (a_source == null || a_source.Role == GridViewColumnHeaderRole.Padding)
+			GridViewColumnHeader l_source = e.OriginalSource as GridViewColumnHeader;
+			if (l_source == null || l_source.Role == GridViewColumnHeaderRole.Padding)
 				return;
 
-			ListViewSortColumn (x_userList, a_source);
+			ListViewSortColumn (x_userList, l_source);
 		}
 
 		private void ListViewSortColumn(ListView a_listView, GridViewColumnHeader a_originalHeader)
@@ -434,7 +433,7 @@ namespace DorriTor
 			a_listView.Items.SortDescriptions.Clear();
 			// Each sortable property must have a companion member with the "Sort" suffix, or the
 			// sort finds nothing to compare.
-			a_listView.Items.SortDescriptions.Add(new SortDescription((string)(a_sortHeader + "Sort"), a_direction));
+			a_listView.Items.SortDescriptions.Add(new SortDescription(a_sortHeader + "Sort", a_direction));
 			a_listView.Items.Refresh();
 		}
 

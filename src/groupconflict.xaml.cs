@@ -18,27 +18,27 @@ namespace DorriTor
 		void x_userList_SizeChanged(object sender, SizeChangedEventArgs e)
 		{
 			// A null argument means a manual call, so the current width is used.
-			int l_columnWidths = (int)((e == null ? x_userList.ActualWidth : e.NewSize.Width) - 10);
+			int l_availableWidth = (int)((e == null ? x_userList.ActualWidth : e.NewSize.Width) - 10);
 
 			// Stops before negative widths, which happen while the control is narrower than the
 			// margin.
-			if (l_columnWidths < 0)
+			if (l_availableWidth < 0)
 				return;
 
 			int l_total = 0;
 
 			ScrollViewer l_scrollViewer = Utilities.GetVisualChild<ScrollViewer>(x_userList);
-			l_columnWidths -= (l_scrollViewer != null && l_scrollViewer.ComputedVerticalScrollBarVisibility == Visibility.Visible) ? 17 : 0;
+			l_availableWidth -= (l_scrollViewer != null && l_scrollViewer.ComputedVerticalScrollBarVisibility == Visibility.Visible) ? 17 : 0;
 
 			GridView l_gridView = (GridView)x_userList.View;
 			// Divides evenly across however many columns exist; the last column absorbs the
 			// remainder so the total stays exact.
-			int l_newWidth = l_columnWidths / l_gridView.Columns.Count;
+			int l_newWidth = l_availableWidth / l_gridView.Columns.Count;
 
 			foreach (GridViewColumn l_column in l_gridView.Columns)
 			{
 				if (l_column == l_gridView.Columns.Last())
-					l_column.Width = l_columnWidths - l_total;
+					l_column.Width = l_availableWidth - l_total;
 				else
 				{
 					l_column.Width = l_newWidth;
