@@ -69,10 +69,10 @@ namespace DorriTor
                                 // lowercased.
                                 if (DomainName.ToLower() == items[0].ToLower())
                                 {
-                                    byte[] temp1 = Convert.FromBase64String(items[1]);
-                                    byte[] temp2 = Convert.FromBase64String(items[2]);
-                                    Username = Utilities.ValidateAndDecryptAndUncompress(temp1, AESKey, HMACKey);
-                                    Password = Utilities.ValidateAndDecryptAndUncompress(temp2, AESKey, HMACKey);
+                                    byte[] encryptedUsername = Convert.FromBase64String(items[1]);
+                                    byte[] encryptedPassword = Convert.FromBase64String(items[2]);
+                                    Username = Utilities.ValidateAndDecryptAndUncompress(encryptedUsername, AESKey, HMACKey);
+                                    Password = Utilities.ValidateAndDecryptAndUncompress(encryptedPassword, AESKey, HMACKey);
                                     Server = items[3];
                                     ServerPort = Convert.ToInt32(items[4]);
                                     UsersDN = Uri.UnescapeDataString(items[5]);
@@ -226,12 +226,12 @@ namespace DorriTor
                         int last = sid.LastIndexOf('-');
                         if (last != -1)
                         {
-                            string aSID = sid.Substring(last + 1);
+                            string rid = sid.Substring(last + 1);
                             // Each group is also keyed by the last component of its SID (for
                             // example "...-513" gives "513"), so a primarygroupid converted with
                             // Convert.ToString finds it. A later group with the same key replaces
                             // the earlier one.
-                            a_groupCacheList[aSID] = aGroup;
+                            a_groupCacheList[rid] = aGroup;
                         }
                     }
                 }
@@ -257,7 +257,7 @@ namespace DorriTor
                 if (aGroup.ActiveDirectoryGroups == null)
                 {
                     Group pending = null;
-                    List<Group> empty = new List<Group>();
+                    List<Group> memberGroups = new List<Group>();
 
                     foreach (string group in aGroup.ActiveDirectoryGroupsIDs)
                     {
@@ -272,7 +272,7 @@ namespace DorriTor
                             {
                                 pending = getGroup;
                             }
-                            empty.Add(getGroup);
+                            memberGroups.Add(getGroup);
                         }
                     }
 
@@ -289,7 +289,7 @@ namespace DorriTor
                         else
                         {
                             pending = a_groupCacheList[Convert.ToString(aGroup.ActiveDirectoryPrimaryID)];
-                            empty.Add(pending);
+                            memberGroups.Add(pending);
                         }
                     }
 
@@ -297,10 +297,10 @@ namespace DorriTor
                     {
                         // With no primary match, the first member group becomes the parent. With
                         // no member groups at all, the group is a root.
-                        pending = empty.Count == 0 ? null : empty.First();
+                        pending = memberGroups.Count == 0 ? null : memberGroups.First();
                     }
 
-                    aGroup.ActiveDirectoryGroups = empty;
+                    aGroup.ActiveDirectoryGroups = memberGroups;
                     aGroup.PendingActiveDirectoryGroup = pending;
                 }
             }
@@ -444,7 +444,7 @@ namespace DorriTor
                             deleted = true;
                         }
 
-                        string distinquishedName = entry.Properties.Contains("distinguishedName") ? (string)entry.Properties["distinguishedName"][0] : null;
+                        string distinguishedName = entry.Properties.Contains("distinguishedName") ? (string)entry.Properties["distinguishedName"][0] : null;
                         string firstName = entry.Properties.Contains("givenName") ? (string)entry.Properties["givenName"][0] : null;
                         string lastName = entry.Properties.Contains("sn") ? (string)entry.Properties["sn"][0] : null;
                         // The domain is appended so the fallback name has the same "name@domain"
@@ -463,15 +463,15 @@ namespace DorriTor
                         if (username != null || sAMAccountName != null)
                         {
                             // If the distinguised name is available, we can skip folks who are listed more than once..
-                            if (distinquishedName != null)
+                            if (distinguishedName != null)
                             {
-                                if (a_dnCacheList.ContainsKey(distinquishedName))
+                                if (a_dnCacheList.ContainsKey(distinguishedName))
                                 {
                                     continue;
                                 }
                                 // The DN is recorded before validation, so a user later rejected
                                 // by ValidUsername still counts as seen.
-                                a_dnCacheList[distinquishedName] = true;
+                                a_dnCacheList[distinguishedName] = true;
                             }
 
                             // Assume everything is lower case...
@@ -552,9 +552,9 @@ namespace DorriTor
                             }
 
                             // Search through the DN for OU's that exist on this dn that match a group..
-                            if (distinquishedName != null && distinquishedName.ToLower().IndexOf("ou=") != -1)
+                            if (distinguishedName != null && distinguishedName.ToLower().IndexOf("ou=") != -1)
                             {
-                                string parentOU = distinquishedName.Substring(distinquishedName.ToLower().IndexOf("ou="));
+                                string parentOU = distinguishedName.Substring(distinguishedName.ToLower().IndexOf("ou="));
                                 if (!a_groupCacheList.ContainsKey(parentOU))
                                 {
                                     DebugLog.Add(DebugLog.Normal, "Unable to find ou group (" + parentOU + ") for user " + username + ".");
@@ -596,7 +596,7 @@ namespace DorriTor
                             random.GetBytes(randomBytes);
                             // 64 random bytes encode to 88 Base64 characters, and the first 32
                             // become a random password unrelated to the directory account.
-                            string passwordHash = Convert.ToBase64String(randomBytes).Substring(0, 32);
+                            string randomPassword = Convert.ToBase64String(randomBytes).Substring(0, 32);
 
 
                             // Sort by display path..
@@ -647,7 +647,7 @@ namespace DorriTor
                                 CreatedAt = created,
                                 FirstName = firstName,
                                 LastName = lastName,
-                                Password = passwordHash,
+                                Password = randomPassword,
                                 Image = bytes,
                                 Username = newUsername,
                                 UPN = username,
@@ -692,17 +692,17 @@ namespace DorriTor
 
             try
             {
-                string username = UsersDN;
+                string usersDN = UsersDN;
 
 
                 DirectoryEntry root;
                 if (Username.Length > 0 && Password.Length > 0)
                 {
-                    root = new DirectoryEntry("LDAP://" + Server + ":" + ServerPort + "/" + username, Username, Password);
+                    root = new DirectoryEntry("LDAP://" + Server + ":" + ServerPort + "/" + usersDN, Username, Password);
                 }
                 else
                 {
-                    root = new DirectoryEntry("LDAP://" + Server + ":" + ServerPort + "/" + username);
+                    root = new DirectoryEntry("LDAP://" + Server + ":" + ServerPort + "/" + usersDN);
                 }
 
                 // If user and groups DN are the same, do it once.
@@ -729,7 +729,7 @@ namespace DorriTor
                 // cache, and the user sort reads PathName, which is set at the end of
                 // GenerateGroupList.
                 int count = 0;
-                DebugLog.Add(DebugLog.Normal, "Searching DN: " + username + ".");
+                DebugLog.Add(DebugLog.Normal, "Searching DN: " + usersDN + ".");
                 GenerateUsersFromDN(ref count, a_worker, root, userList, groupCacheList, emailCacheList, dnCacheList);
 
                 root.Close();
@@ -758,10 +758,10 @@ namespace DorriTor
         {
             // Config must be set. The line always has seven fields, so the constructor reads a
             // groups DN back.
-            byte[] temp1 = Utilities.CompressAndEncrypt(Username, AESKey, HMACKey);
-            byte[] temp2 = Utilities.CompressAndEncrypt(Password, AESKey, HMACKey);
+            byte[] encryptedUsername = Utilities.CompressAndEncrypt(Username, AESKey, HMACKey);
+            byte[] encryptedPassword = Utilities.CompressAndEncrypt(Password, AESKey, HMACKey);
 
-            string line = DomainName.ToLower() + " " + Convert.ToBase64String(temp1) + " " + Convert.ToBase64String(temp2) + " " + Server
+            string line = DomainName.ToLower() + " " + Convert.ToBase64String(encryptedUsername) + " " + Convert.ToBase64String(encryptedPassword) + " " + Server
                 + " " + ServerPort + " " + EscapeBaseDN(UsersDN) + " " + EscapeBaseDN(GroupsDN);
 
             // The new line goes first, and older lines for the same domain with more than two

@@ -56,8 +56,8 @@ namespace DorriTor
 					// The serial is the whole number of seconds since 1970 in UTC, so two
 					// certificates created within the same second share a serial.
 					TimeSpan elapsed = (DateTime.UtcNow - new DateTime(1970, 1, 1));
-					long random = Convert.ToInt64(elapsed.TotalSeconds);
-					certGen.SetSerialNumber(BigInteger.ValueOf(random));
+					long serial = Convert.ToInt64(elapsed.TotalSeconds);
+					certGen.SetSerialNumber(BigInteger.ValueOf(serial));
 					certGen.SetIssuerDN(new X509Name("CN="+name));
 					// Backdating the start by a day keeps the certificate usable on machines whose
 					// clock runs slightly behind.
@@ -203,20 +203,20 @@ namespace DorriTor
 						X509Certificate cert = certs.First();
 						bool selfSigned = false;
 
-						string cn1 = Group.FirstCN(cert.SubjectDN.ToString());
-						string cn2 = Group.FirstCN(cert.IssuerDN.ToString());
-						if (cn1 != null && cn2 != null)
+						string subjectCN = Group.FirstCN(cert.SubjectDN.ToString());
+						string issuerCN = Group.FirstCN(cert.IssuerDN.ToString());
+						if (subjectCN != null && issuerCN != null)
 						{
-							if (cn1.Equals(cn2))
+							if (subjectCN.Equals(issuerCN))
 								selfSigned = true;
 
 							ArrayList alternative = cert.GetSubjectAlternativeNames() as ArrayList;
 							if (alternative != null)
 							{
-								Description = cn1;
+								Description = subjectCN;
 								// The common name is recorded first so an alternative name
 								// repeating it is not listed twice.
-								domainProcessed[cn1.ToLower()] = true;
+								domainProcessed[subjectCN.ToLower()] = true;
 								foreach (ArrayList line in alternative)
 								{
 									if (line.Count >= 2)
@@ -237,7 +237,7 @@ namespace DorriTor
 								}
 							}
 							else
-								Description = cn1;
+								Description = subjectCN;
 
 							if (selfSigned)
 								Description += " (Self-Signed)";

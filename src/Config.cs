@@ -64,21 +64,21 @@ namespace DorriTor
 			m_comments = new Dictionary<string, Dictionary<string, string>>();
 			// Setup also resets the stored values, so calling it after Read discards them.
 			m_config = new Dictionary<string, List<string>>();
-			Dictionary<string, string> first = new Dictionary<string, string>();
+			Dictionary<string, string> server = new Dictionary<string, string>();
 			Dictionary<string, string> ldap = new Dictionary<string, string>();
 			Dictionary<string, string> s3 = new Dictionary<string, string>();
 
-			first["header"] = "#\n# SelterenServer\n#";
-			first["selteren.authentication_mechanism"] = "# How do we authenticate users?";
-			first["selteren.crypto_aes_key"] = "# The AES key we'll use for encrypting data stored on S3.";
-			first["selteren.crypto_hmac_key"] = "# The HMAC-SHA256 key we'll use to sign ciphertext.";
-			first["selteren.language"] = "# Language.";
-			first["selteren.license_key"] = "# License key(s).";
-			first["selteren.log_level"] = "# Log level - normal/3, warning/2, error/1.";
-			first["selteren.network_admin"] = "# Administrative IP range(s).";
-			first["selteren.network_internal"] = "# Internal IP range(s).";
-			first["selteren.database"] = "# Our chosen database.";
-			first["selteren.glacier"] = "# Our chosen glacier.";
+			server["header"] = "#\n# SelterenServer\n#";
+			server["selteren.authentication_mechanism"] = "# How do we authenticate users?";
+			server["selteren.crypto_aes_key"] = "# The AES key we'll use for encrypting data stored on S3.";
+			server["selteren.crypto_hmac_key"] = "# The HMAC-SHA256 key we'll use to sign ciphertext.";
+			server["selteren.language"] = "# Language.";
+			server["selteren.license_key"] = "# License key(s).";
+			server["selteren.log_level"] = "# Log level - normal/3, warning/2, error/1.";
+			server["selteren.network_admin"] = "# Administrative IP range(s).";
+			server["selteren.network_internal"] = "# Internal IP range(s).";
+			server["selteren.database"] = "# Our chosen database.";
+			server["selteren.glacier"] = "# Our chosen glacier.";
 
 			ldap["header"] = "#\n# SelterenServer/LDAP\n#";
 			ldap["selteren.ldap.domain"] = "# LDAP domains.";
@@ -93,7 +93,7 @@ namespace DorriTor
 			s3["selteren.s3.access_key"] = "# Access key.";
 			s3["selteren.s3.secret"] = "# Secret.";
 
-			m_comments["server"] = first;
+			m_comments["server"] = server;
 			m_comments["ldap"] = ldap;
 			m_comments["s3"] = s3;
 		}
@@ -128,55 +128,54 @@ namespace DorriTor
 			}
 		}
 
-		public void RemoveValue( string a_type )
+		public void RemoveValue( string a_key )
 		{
-			if ( m_config.ContainsKey( a_type ) )
-				m_config.Remove(a_type);
+			if ( m_config.ContainsKey( a_key ) )
+				m_config.Remove(a_key);
 		}
 
-		public void SetValue(string a_type, int a_value, bool a_write)
+		public void SetValue(string a_key, int a_value, bool a_write)
 		{
-			string value = a_value.ToString();
-			SetValue(a_type, value, a_write);
+			SetValue(a_key, a_value.ToString(), a_write);
 		}
 
-		public void SetValues(string a_type, List<string> a_values, bool a_write)
+		public void SetValues(string a_key, List<string> a_values, bool a_write)
 		{
-			a_type = a_type.ToLower();
-			m_config[a_type] = a_values;
+			a_key = a_key.ToLower();
+			m_config[a_key] = a_values;
 
 			if (a_write)
 				Write();
 		}
 
-		public void SetValue(string a_type, string a_value, bool a_write)
+		public void SetValue(string a_key, string a_value, bool a_write)
 		{
-			a_type = a_type.ToLower();
+			a_key = a_key.ToLower();
 
 			// Skips the write when the stored first value already matches. This lookup does not
-			// lowercase again, which relies on a_type having been lowercased above.
-			if (m_config.ContainsKey(a_type) && Value(a_type, null).Equals(a_value))
+			// lowercase again, which relies on a_key having been lowercased above.
+			if (m_config.ContainsKey(a_key) && Value(a_key, null).Equals(a_value))
 				return;
 
-			m_config[a_type] = new List<string>{ a_value };
+			m_config[a_key] = new List<string>{ a_value };
 
 			if (a_write)
 				Write();
 		}
 
-		public int Value( string a_type, int a_default )
+		public int Value( string a_key, int a_default )
 		{
-			a_type = a_type.ToLower();
-			if (m_config.ContainsKey(a_type))
-				return Convert.ToInt32(m_config[a_type].First());
+			a_key = a_key.ToLower();
+			if (m_config.ContainsKey(a_key))
+				return Convert.ToInt32(m_config[a_key].First());
 			return a_default;
 		}
 
-		public List<string> Values( string a_type, string a_default )
+		public List<string> Values( string a_key, string a_default )
 		{
-			a_type = a_type.ToLower();
-			if (m_config.ContainsKey(a_type))
-				return m_config[a_type];
+			a_key = a_key.ToLower();
+			if (m_config.ContainsKey(a_key))
+				return m_config[a_key];
 			return new List<string>{a_default};
 		}
 
@@ -184,10 +183,10 @@ namespace DorriTor
 		/// Unlike the other getters, this does not lowercase the key, so callers must pass it
 		/// lowercase.
 		/// </summary>
-		public string Value(string a_type, string a_default)
+		public string Value(string a_key, string a_default)
 		{
-			if (m_config.ContainsKey(a_type))
-				return m_config[a_type].First();
+			if (m_config.ContainsKey(a_key))
+				return m_config[a_key].First();
 			return a_default;
 		}
 
@@ -304,20 +303,20 @@ namespace DorriTor
 					WriteStream(stream);
 				}
 
-				string temp1 = "";
-				string temp2 = "";
-				string temp3 = "";
+				string fileHash = "";
+				string memoryHash = "";
+				string fileText = "";
 
 				// Calculate the sha1 of the temporary file
 				using (FileStream stream = File.OpenRead(tempFile))
 				using( StreamReader reader = new StreamReader(stream, UTF8Encoding.UTF8) )
 				{
-					temp3 = reader.ReadToEnd();
+					fileText = reader.ReadToEnd();
 
-					byte[] bs = System.Text.Encoding.UTF8.GetBytes(temp3);
-					SHA1 sha12 = SHA1.Create();
-					byte[] temp = sha12.ComputeHash(bs);
-					temp1 = BitConverter.ToString(temp).Replace("-", string.Empty);
+					byte[] bs = System.Text.Encoding.UTF8.GetBytes(fileText);
+					SHA1 sha1 = SHA1.Create();
+					byte[] hash = sha1.ComputeHash(bs);
+					fileHash = BitConverter.ToString(hash).Replace("-", string.Empty);
 				}
 
 				using (MemoryStream stream = new MemoryStream())
@@ -327,15 +326,15 @@ namespace DorriTor
 					// Decoding and re-encoding makes both hashes pass through the same UTF-8 round
 					// trip as the file read.
 					byte[] bs = System.Text.Encoding.UTF8.GetBytes(UTF8Encoding.UTF8.GetString(stream.ToArray()));
-					SHA1 sha12 = SHA1.Create();
-					byte[] temp = sha12.ComputeHash(bs);
-					temp2 = BitConverter.ToString(temp).Replace("-", string.Empty);
+					SHA1 sha1 = SHA1.Create();
+					byte[] hash = sha1.ComputeHash(bs);
+					memoryHash = BitConverter.ToString(hash).Replace("-", string.Empty);
 				}
 
-				if ( temp1 != temp2 )
+				if ( fileHash != memoryHash )
 				{
 					if (DebugLog != null)
-						DebugLog.Add(DebugLog.Error, "Unable to move temporary config file into place due to sha1 mismatch.  (" + tempFile + ":" + temp1 + ", " + temp2 + ")");
+						DebugLog.Add(DebugLog.Error, "Unable to move temporary config file into place due to sha1 mismatch.  (" + tempFile + ":" + fileHash + ", " + memoryHash + ")");
 					return;
 				}
 

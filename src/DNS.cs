@@ -379,12 +379,12 @@ namespace DorriTor
                 {
                     var priority = (UInt32)(UInt16)record.wPriority;
                     var port = (UInt32)(UInt16)record.wPort;
-                    var url = Marshal.PtrToStringAuto(record.pNameTarget);
-                    if (!url.Contains("::"))
+                    var target = Marshal.PtrToStringAuto(record.pNameTarget);
+                    if (!target.Contains("::"))
                     {
                         try
                         {
-                            var addresses = Dns.GetHostAddresses(url);
+                            var addresses = Dns.GetHostAddresses(target);
                             var ipv4Addresses = new List<IPAddress>();
                             foreach (var address in addresses)
                             {
@@ -399,7 +399,7 @@ namespace DorriTor
                                 if (dotIndex != -1)
                                     type = type.Substring(0, dotIndex);
 
-                                result.Add(new PodServer() { Type = type, Priority = priority, Port = port, Server = url, IPAddresses = ipv4Addresses.ToArray() });
+                                result.Add(new PodServer() { Type = type, Priority = priority, Port = port, Server = target, IPAddresses = ipv4Addresses.ToArray() });
                             }
                         }
                         catch

@@ -60,7 +60,6 @@ namespace DorriTor
                     break;
             }
 
-            var type = typeStr;
             a_string = a_string.Replace("\n", "\\n");
             
 
@@ -106,7 +105,7 @@ namespace DorriTor
                         fileName = "";
                     var str = fileName + ":" + frame.GetFileLineNumber() + " ::" + frame.GetMethod().Name + ": ";
 
-                    AddLine(type + " : " + str + a_string);
+                    AddLine(typeStr + " : " + str + a_string);
                 }
             }
         }

@@ -51,7 +51,7 @@ namespace DorriTor
             // each folder created if missing.
             string basePath = System.IO.Path.Combine(Environment.GetFolderPath (Environment.SpecialFolder.CommonApplicationData), "Selteren Server\\");
             string logPath = System.IO.Path.Combine(basePath, "logs\\");
-            string crashPath = System.IO.Path.Combine(logPath, "crashes\\"); ;
+            string crashPath = System.IO.Path.Combine(logPath, "crashes\\");
 
             Directory.CreateDirectory(basePath);
             Directory.CreateDirectory(logPath);

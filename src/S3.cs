@@ -129,7 +129,7 @@ namespace DorriTor
                                          "Host: " + a_bucketName + "\n" +
                                          "Date: " + date + "\n" +
                                          "x-amz-acl: private\n" +
-                                         "Authorization: AWS " + a_key + ":" + signature; ;
+                                         "Authorization: AWS " + a_key + ":" + signature;
                 if (contents.Length > 0)
                 {
                     headers += "\n" +
@@ -178,8 +178,7 @@ namespace DorriTor
                                     XmlNode errorMessage = doc.SelectSingleNode("/Error/Message");
                                     if (errorMessage != null)
                                     {
-                                        string errorText = errorMessage.InnerText.Trim();
-                                        ErrorMessage = errorText;
+                                        ErrorMessage = errorMessage.InnerText.Trim();
                                     }
                                 }
                                 catch (System.Exception)

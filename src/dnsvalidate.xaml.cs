@@ -188,26 +188,24 @@ namespace DorriTor
 			// Splits the width into five equal columns, the last taking the rounding remainder. At
 			// a width of 506 with a scrollbar: 506 - 6 - 17 = 483, four columns of 96 and a last
 			// one of 99.
-			int l_columnWidths = (int)(e.NewSize.Width - 6);
+			int l_availableWidth = (int)(e.NewSize.Width - 6);
 
 			ScrollViewer l_scrollViewer = Utilities.GetVisualChild<ScrollViewer>(x_serverList);
-			l_columnWidths -= (l_scrollViewer != null && l_scrollViewer.ComputedVerticalScrollBarVisibility == Visibility.Visible) ? 17 : 0;
+			l_availableWidth -= (l_scrollViewer != null && l_scrollViewer.ComputedVerticalScrollBarVisibility == Visibility.Visible) ? 17 : 0;
 
 			int l_total = 0;
-			int l_newWidth = (int)(l_columnWidths / 5.0);
+			int l_newWidth = (int)(l_availableWidth / 5.0);
 
 			GridView l_gridView = (GridView)x_serverList.View;
 
 			foreach (GridViewColumn l_column in l_gridView.Columns)
 			{
-				int l_width = l_newWidth;
-
 				if (l_column == l_gridView.Columns.Last())
-					l_column.Width = l_columnWidths - l_total;
+					l_column.Width = l_availableWidth - l_total;
 				else
 				{
-					l_column.Width = l_width;
-					l_total += l_width;
+					l_column.Width = l_newWidth;
+					l_total += l_newWidth;
 				}
 			}
 		}
