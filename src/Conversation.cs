@@ -28,7 +28,7 @@ namespace DorriTor
 
         public void AddWeek(int a_week, int a_year)
         {
-            ConversationWeek conv = new ConversationWeek(DebugLog)
+            ConversationWeek week = new ConversationWeek(DebugLog)
                 {
                     Week = a_week,
                     Year = a_year,
@@ -36,7 +36,7 @@ namespace DorriTor
                 };
             // Any week finishing its load is reported as a change to the whole conversation, so
             // listeners redraw once per loaded week.
-            conv.WeekLoaded += delegate(object a_sender, EventArgs e)
+            week.WeekLoaded += delegate(object a_sender, EventArgs e)
                 {
                     if (ConversationUpdated != null)
                     {
@@ -44,7 +44,7 @@ namespace DorriTor
                     }
                 };
 
-            Weeks.Add (conv);
+            Weeks.Add (week);
 
             // Keeps weeks in chronological order by year then week number, so Weeks.Last() is
             // always the most recent week for LatestDate and HasLatestWeek.
@@ -60,9 +60,9 @@ namespace DorriTor
 
         public void Clear()
         {
-            foreach (ConversationWeek conv in Weeks)
+            foreach (ConversationWeek week in Weeks)
             {
-                conv.Clear();
+                week.Clear();
             }
         }
 
@@ -207,9 +207,7 @@ namespace DorriTor
                 // With no weeks the current time stands in as the latest date.
                 if (Weeks.Count == 0) return DateTime.Now;
 
-                ConversationWeek week = Weeks.Last();
-
-                return week.LatestDate;
+                return Weeks.Last().LatestDate;
             }
         }
 
@@ -248,8 +246,8 @@ namespace DorriTor
             return messages;
         }
 
-        public delegate void ConversationLoadedHandler(object sender, EventArgs e);
-        public event ConversationLoadedHandler ConversationUpdated;
+        public delegate void ConversationUpdatedHandler(object sender, EventArgs e);
+        public event ConversationUpdatedHandler ConversationUpdated;
 
         /// <summary>
         /// Returns false, and logs why, when the file can't be made or written.
@@ -285,9 +283,9 @@ namespace DorriTor
 
                     DateTime lastDateTime = new DateTime(1800, 1, 1);
 
-                    foreach (ConversationWeek conv in Weeks)
+                    foreach (ConversationWeek week in Weeks)
                     {
-                        printedHeader = PrintMessages(fileStream, conv.Messages, ref lastDateTime, printedHeader);
+                        printedHeader = PrintMessages(fileStream, week.Messages, ref lastDateTime, printedHeader);
                     }
 
                     // Closes the last session opened by PrintMessages; when no message was
@@ -327,9 +325,9 @@ namespace DorriTor
 
                     DateTime lastDateTime = new DateTime(1800, 1, 1);
 
-                    foreach (ConversationWeek conv in Weeks)
+                    foreach (ConversationWeek week in Weeks)
                     {
-                        List<Message> messages = conv.MessagesForDate(a_date);
+                        List<Message> messages = week.MessagesForDate(a_date);
 
                         printedHeader = PrintMessages(fileStream, messages, ref lastDateTime, printedHeader);
                     }
@@ -492,9 +490,9 @@ namespace DorriTor
         {
             get
             {
-                foreach (ConversationWeek conv in Weeks)
+                foreach (ConversationWeek week in Weeks)
                 {
-                    if (!conv.Loaded)
+                    if (!week.Loaded)
                     {
                         return true;
                     }

@@ -162,11 +162,11 @@ namespace DorriTor {
 					// A missing type attribute becomes an empty string, which counts as outgoing.
 					String l_type = l_messageNode.Attributes["type"] != null ? l_messageNode.Attributes["type"].Value : "";
 					String l_text = l_messageNode.InnerText;
-					String l_from = l_sentColor;
+					String l_fromColor = l_sentColor;
 					String l_name = Conversation.Account;
 					bool l_incoming = false;
 					if ( l_type.IndexOf( "incoming" ) != -1 ) {
-						l_from = l_receivedColor;
+						l_fromColor = l_receivedColor;
 						l_name = Conversation.Name;
 						l_incoming = true;
 					}
@@ -176,17 +176,17 @@ namespace DorriTor {
 					if ( l_messageNode.Attributes["from"] != null ) {
 						l_name = l_messageNode.Attributes["from"].Value;
 						if ( l_name.ToLower() == Conversation.Account.ToLower() ) {
-							l_from = l_sentColor;
+							l_fromColor = l_sentColor;
 						}
 						else {
-							l_from = l_receivedColor;
+							l_fromColor = l_receivedColor;
 						}
 					}
 
 					l_messagesArray.Add( new Message {
 						Timestamp = l_timestamp,
 						From = l_name,
-						FromColor = l_from,
+						FromColor = l_fromColor,
 						Type = l_type,
 						Text = l_text,
 						Incoming = l_incoming

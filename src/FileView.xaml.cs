@@ -31,22 +31,22 @@ namespace DorriTor
 			// writing.
 			using (FileStream l_fileStream = new FileStream(File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
-				StreamReader l_file = new StreamReader(l_fileStream);
-				x_fileContents.AppendText(l_file.ReadToEnd());
+				StreamReader l_reader = new StreamReader(l_fileStream);
+				x_fileContents.AppendText(l_reader.ReadToEnd());
 				// Remembers how far the first read got so the next update appends only the new
 				// bytes.
-				m_position = l_file.BaseStream.Position;
+				m_position = l_reader.BaseStream.Position;
 
 				x_fileContents.ScrollToEnd();
 			}
 
 			m_watcher = new FileSystemWatcher();
-			FileSystemWatcher l_watcher = m_watcher;
 			{
 				string l_path = File;
 				string l_file = "";
-				// Only a backslash splits folder from name. With no backslash the watcher gets the
-				// whole path and an empty filter, so it watches every file in that folder.
+				// Only a backslash splits folder from name. With no backslash the whole file path
+				// is given as the watcher's folder, which FileSystemWatcher refuses with an
+				// ArgumentException.
 				int l_location = File.LastIndexOf("\\");
 				if(l_location != -1)
 				{
@@ -54,14 +54,14 @@ namespace DorriTor
 					l_file = File.Substring(l_location + 1);
 				}
 				Title = l_file;
-				l_watcher.Path = l_path;
-				l_watcher.Filter = l_file;
+				m_watcher.Path = l_path;
+				m_watcher.Filter = l_file;
 				// DirectoryName and FileName are watched as well as LastWrite so renames and
 				// deletes also raise events.
-				l_watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.DirectoryName | NotifyFilters.FileName;
-				l_watcher.Changed += new FileSystemEventHandler(FileUpdated);
-				l_watcher.Deleted += new FileSystemEventHandler(FileUpdated);
-				l_watcher.EnableRaisingEvents = true;
+				m_watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.DirectoryName | NotifyFilters.FileName;
+				m_watcher.Changed += new FileSystemEventHandler(FileUpdated);
+				m_watcher.Deleted += new FileSystemEventHandler(FileUpdated);
+				m_watcher.EnableRaisingEvents = true;
 			}
 			x_fileContents.Focus();
 		}
@@ -89,12 +89,12 @@ namespace DorriTor
 				{
 					using (FileStream l_fileStream = new FileStream(File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 					{
-						StreamReader l_file = new StreamReader(l_fileStream);
+						StreamReader l_reader = new StreamReader(l_fileStream);
 						// If the file was truncated below the stored offset, nothing is read until it
 						// grows past it again.
-						l_file.BaseStream.Seek(m_position, SeekOrigin.Begin);
-						x_fileContents.AppendText(l_file.ReadToEnd());
-						m_position = l_file.BaseStream.Position;
+						l_reader.BaseStream.Seek(m_position, SeekOrigin.Begin);
+						x_fileContents.AppendText(l_reader.ReadToEnd());
+						m_position = l_reader.BaseStream.Position;
 
 						x_fileContents.ScrollToEnd();
 					}

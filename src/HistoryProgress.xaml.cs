@@ -12,7 +12,7 @@ namespace DorriTor
 {
     public partial class HistoryProgress : Window
     {
-        public int Total { get; set; }
+        public int LoadedWeeks { get; set; }
         public Conversation Conversation { get; set; }
 
         public HistoryProgress(Conversation a_conversation)
@@ -26,7 +26,7 @@ namespace DorriTor
             base.OnSourceInitialized(e);
             Win32Bridge.HideIconAndTitle(this);
 
-            this.Total = 0;
+            this.LoadedWeeks = 0;
             // Subscribe before requesting, so a week that loads at once is still counted. With no
             // weeks, the window never closes by itself.
             foreach (ConversationWeek week in this.Conversation.Weeks)
@@ -49,11 +49,11 @@ namespace DorriTor
 
         private void OnWeekLoaded(object a_sender, EventArgs a_args)
         {
-            this.Total++;
+            this.LoadedWeeks++;
             // For example, 3 of 8 weeks gives 37.5, which the cast truncates to 37.
-            this.x_progress.Value = (int)(((double)Total / (double)this.Conversation.Weeks.Count) * 100.0);
+            this.x_progress.Value = (int)(((double)LoadedWeeks / (double)this.Conversation.Weeks.Count) * 100.0);
 
-            if (this.Total == this.Conversation.Weeks.Count)
+            if (this.LoadedWeeks == this.Conversation.Weeks.Count)
             {
                 this.Close();
             }

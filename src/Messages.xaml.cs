@@ -140,7 +140,7 @@ namespace DorriTor
                 x_messages.Items.Clear();
                 if (m_conversation != null)
                 {
-                    m_conversation.ConversationUpdated -= new Conversation.ConversationLoadedHandler(OnConversationUpdated);
+                    m_conversation.ConversationUpdated -= new Conversation.ConversationUpdatedHandler(OnConversationUpdated);
                 }
                 m_conversation = value;
                 if (m_conversation != null)
@@ -150,7 +150,7 @@ namespace DorriTor
                     m_conversation.Clear();
                     x_loading.Visibility = Visibility.Visible;
                     x_loadingText.Text = "Loading...";
-                    m_conversation.ConversationUpdated += new Conversation.ConversationLoadedHandler(OnConversationUpdated);
+                    m_conversation.ConversationUpdated += new Conversation.ConversationUpdatedHandler(OnConversationUpdated);
                 }
                 else
                 {

@@ -95,8 +95,8 @@ namespace DorriTor
 			MenuItem menu = sender as MenuItem;
 			// CommandTarget is bound to the context menu's PlacementTarget, the template Grid,
 			// whose DataContext is the clicked MediaItem.
-			Grid option = menu.CommandTarget as Grid;
-			MediaItem mediaItem = option.DataContext as MediaItem;
+			Grid grid = menu.CommandTarget as Grid;
+			MediaItem mediaItem = grid.DataContext as MediaItem;
 
 			System.Diagnostics.Process.Start("https://127.0.0.1/media/?m=" + mediaItem.ID);
 		}
@@ -105,8 +105,8 @@ namespace DorriTor
 		{
 			// Get the object that was right clicked.
 			MenuItem menu = sender as MenuItem;
-			Grid option = menu.CommandTarget as Grid;
-			MediaItem mediaItem = option.DataContext as MediaItem;
+			Grid grid = menu.CommandTarget as Grid;
+			MediaItem mediaItem = grid.DataContext as MediaItem;
 
 			// Delete the media item.
 			User.DeleteMediaItem(mediaItem, (object a_s, EventArgs a_e) =>
