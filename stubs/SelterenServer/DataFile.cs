@@ -2,7 +2,7 @@
 // line. The console never creates history or media, so they come from here; domains, users,
 // groups and policies may come from here too, and otherwise from the requests.
 //
-// The file holds elements in the shapes of the replies (API.md), under one <data> root, in any
+// The file holds elements in the shapes of the replies, under one <data> root, in any
 // order; a domain that something names but no <domain> element declares is made as a request
 // would make it (with its own policy).
 //

@@ -1,5 +1,5 @@
 // SelterenServer: a stand-in for the Selteren Server, for development and tests of DorriTor.
-// It is NOT the real server. It serves only the HTTPS calls that DorriTor makes (see API.md),
+// It is NOT the real server. It serves only the HTTPS calls that DorriTor makes,
 // on 127.0.0.1:443 with a self-signed certificate made at start, keeps domains, users, groups,
 // policies and avatars in memory from the requests it gets, and loads history and media (and, if
 // given, domains, users, groups and policies) from the XML data file named on its command line

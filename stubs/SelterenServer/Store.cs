@@ -1,5 +1,5 @@
 // Part of the SelterenServer stand-in (see Program.cs): what it keeps in memory and the calls
-// that read and change it. Elements are kept in the shapes the replies have (API.md), so a reply
+// that read and change it. Elements are kept in the shapes the replies have, so a reply
 // is a copy of what is stored.
 
 using System.Buffers.Binary;

@@ -28,7 +28,7 @@ namespace DorriTor.Tests
             Folder = new TempFolder();
             Log = new DebugLog(Folder.Path);
             Now = DateTime.UtcNow;
-            long l_now = (long)(Now - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            long l_now = (long)(Now - DateTime.UnixEpoch).TotalMilliseconds;
             string l_data = $@"<data>
   <domain name=""{Domain}""><company>Example</company><policy>1</policy></domain>
   <policy domain=""{Domain}"" id=""1""><name>Default</name><data></data></policy>

@@ -128,7 +128,7 @@ namespace DorriTor.Tests
             Assert.EndsWith("] carol: Now", l_lines[1]);
             Assert.StartsWith("Session Close (carol@example.test): ", l_lines[2]);
 
-            // Another day of the same week writes nothing.
+            // Another day of the same Monday-to-Sunday week writes nothing.
             l_conversation.ExportDay(m_server.Now.AddDays(m_server.Now.DayOfWeek == DayOfWeek.Sunday ? -1 : 1), l_file);
             Assert.Empty(File.ReadAllText(l_file));
 
